@@ -260,7 +260,8 @@ namespace PeakSkin
 
             var verts = new Vector3[vc];
             // Z is negated to go from glTF's right-handed space to Unity's left-handed one;
-            // normals below get the same flip.
+            // normals below get the same flip, and each triangle's order is reversed so its front
+            // (clockwise in Unity) still faces along its normals.
             for (int i = 0; i < vc; i++) verts[i] = new Vector3(g.CompF(posA, i, 0), g.CompF(posA, i, 1), -g.CompF(posA, i, 2));
 
             int normA = attrs.IntOr("NORMAL", -1);
@@ -322,7 +323,7 @@ namespace PeakSkin
                 if (ic > 0)
                 {
                     tris = new int[ic];
-                    for (int i = 0; i < ic; i++) tris[i] = g.CompI(indAcc, i, 0);
+                    for (int i = 0; i < ic; i++) tris[i] = g.CompI(indAcc, i + 2 - 2 * (i % 3), 0);
                 }
             }
 
@@ -344,11 +345,11 @@ namespace PeakSkin
 
         private static int[] AutoTris(int vc)
         {
-            // Without indices, consecutive vertex triples form triangles; with 10 vertices, vertex
-            // 9 is left unused.
+            // Without indices, consecutive vertex triples form triangles, each in reverse order as
+            // above; with 10 vertices, vertex 9 is left unused.
             int n = (vc / 3) * 3;
             var t = new int[n];
-            for (int i = 0; i < n; i++) t[i] = i;
+            for (int i = 0; i < n; i++) t[i] = i + 2 - 2 * (i % 3);
             return t;
         }
     }

@@ -293,7 +293,7 @@ namespace PeakSkin
             Ry[0] = cb; Ry[2] = -sb; Ry[8] = sb; Ry[10] = cb;
             double[] Rz = Ident();
             Rz[0] = cg; Rz[1] = sg; Rz[4] = -sg; Rz[5] = cg;
-            return Mul(Mul(Rz, Ry), Rx);
+            return Mul(Mul(Rx, Ry), Rz);
         }
 
         // A rotation has an orthonormal basis, so the inverse is the transpose.
@@ -967,7 +967,7 @@ namespace PeakSkin
             {
                 int s0 = polyStart[p], len = polyLen[p];
                 if (len < 3) continue;
-                int sl = slotUse == null ? 0 : Element(slotUse, Slot(mmap, 0, cornerVert[s0], p), slotUse.Length);
+                int sl = slotUse == null ? 0 : Element(slotUse, Slot(mmap, 0, cornerVert[s0], p), slots.Count);
                 if (sl < 0) sl = 0;
                 List<int> list;
                 if (!corners.TryGetValue(sl, out list)) { list = new List<int>(); corners[sl] = list; usedSlots.Add(sl); }
@@ -1057,7 +1057,7 @@ namespace PeakSkin
                         }
                         else norm.Add(Vector3.zero);
 
-                        if (ui >= 0) uv.Add(new Vector2((float)uvs[ui * 2], (float)uvs[ui * 2 + 1]));
+                        if (ui >= 0) uv.Add(new Vector2((float)uvs[ui * 2], 1f - (float)uvs[ui * 2 + 1]));
                         else uv.Add(Vector2.zero);
                     }
                     tri[k] = found;

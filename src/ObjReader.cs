@@ -9,8 +9,8 @@ namespace PeakSkin
     // ------------------------------------------------------------------
     // ObjReader: Wavefront OBJ (+ .mtl) -> RawModel.
     //
-    // Positions and normals are mirrored on Z into the game's frame; UVs
-    // keep their values. Faces are fan-triangulated and split into one
+    // Positions and normals are mirrored on Z into the game's frame; V is
+    // turned to glTF's top-left origin (1 - v). Faces are fan-triangulated and split into one
     // primitive per usemtl group.
     //
     // .mtl: newmtl/Kd/d/Tr/illum/map_Kd are honored; everything else is
@@ -249,7 +249,7 @@ namespace PeakSkin
                         int q = i + 2;
                         float u, v;
                         if (Num(text, ref q, le, out u) && Num(text, ref q, le, out v))
-                            uvs.Add(new Vector2(u, v));
+                            uvs.Add(new Vector2(u, 1f - v));
                         else if (badLines++ < 8) log("[obj] line " + lineNo + ": short vt statement");
                     }
                     else if (IsKw(text, i, le, "vn"))

@@ -69,10 +69,10 @@ namespace PeakSkin
             float xy = x * y * 2, xz = x * z * 2, yz = y * z * 2;
             float wx = w * x * 2, wy = w * y * 2, wz = w * z * 2;
             var m = new Matrix4x4();
-            m.m00 = (1 - (yy + zz)) * s.x; m.m01 = (xy - wz) * s.y; m.m02 = (xz + wy) * s.z; m.m03 = 0;
-            m.m10 = (xy + wz) * s.x; m.m11 = (1 - (xx + zz)) * s.y; m.m12 = (yz - wx) * s.z; m.m13 = 0;
-            m.m20 = (xz - wy) * s.x; m.m21 = (yz + wx) * s.y; m.m22 = (1 - (xx + yy)) * s.z; m.m23 = 0;
-            m.m30 = p.x; m.m31 = p.y; m.m32 = p.z; m.m33 = 1;
+            m.m00 = (1 - (yy + zz)) * s.x; m.m01 = (xy - wz) * s.y; m.m02 = (xz + wy) * s.z; m.m03 = p.x;
+            m.m10 = (xy + wz) * s.x; m.m11 = (1 - (xx + zz)) * s.y; m.m12 = (yz - wx) * s.z; m.m13 = p.y;
+            m.m20 = (xz - wy) * s.x; m.m21 = (yz + wx) * s.y; m.m22 = (1 - (xx + yy)) * s.z; m.m23 = p.z;
+            m.m30 = 0; m.m31 = 0; m.m32 = 0; m.m33 = 1;
             return m;
         }
 

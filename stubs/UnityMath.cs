@@ -432,7 +432,8 @@ namespace UnityEngine
             float d = (float)(rad * (180.0 / Math.PI) % 360.0);
             if (d < 0f) d += 360f;
             if (d >= 360f) d -= 360f;
-            return d;
+            // 0 rather than -0, so it prints as "0.0".
+            return d == 0f ? 0f : d;
         }
 
         /// <summary>Angle in degrees of the rotation that takes a to b.</summary>
