@@ -64,8 +64,6 @@ namespace Photon.Realtime
             }
             return true;
         }
-
-        public override string ToString() { return "#" + ActorNumber.ToString("00") + " '" + NickName + "'"; }
     }
 }
 
