@@ -112,9 +112,17 @@ namespace PeakSkin
             {
                 Block b;
                 if (p == 0 || !ByPtr.TryGetValue(p, out b)) throw new Bad(what + ": no data block for pointer 0x" + p.ToString("x"));
-                if ((long)size * count > b.Len)
+                if (count < 0 || (long)size * count > b.Len)
                     throw new Bad(what + ": block holds " + b.Len + " bytes, needs " + ((long)size * count));
                 return b.Start;
+            }
+
+            /// <summary>A block's bytes as the named struct, checked to be long enough.</summary>
+            public Rec At(Block b, string structName)
+            {
+                Struct s = Get(structName);
+                if (b.Len < s.Size) throw new Bad(structName + " block at offset " + b.Start + " is shorter than the struct (" + b.Len + " < " + s.Size + ")");
+                return new Rec(this, s, b.Start);
             }
 
             /// <summary>The struct a pointer names, or a null Rec for a null or unknown pointer.</summary>
@@ -122,9 +130,7 @@ namespace PeakSkin
             {
                 Block b;
                 if (p == 0 || !ByPtr.TryGetValue(p, out b)) return default(Rec);
-                Struct s = Get(structName);
-                if (b.Len < s.Size) throw new Bad(structName + " block at offset " + b.Start + " is shorter than the struct (" + b.Len + " < " + s.Size + ")");
-                return new Rec(this, s, b.Start);
+                return At(b, structName);
             }
 
             /// <summary>The elements of a ListBase, following next pointers.</summary>
@@ -446,15 +452,15 @@ namespace PeakSkin
             {
                 Block b = f.Blocks[i];
                 if (b.Code != "OB") continue;
-                Rec ob = f.Deref(f.Ptr(b.Start - 16), "Object");
-                if (ob.IsNull || ob.Int("type") != ObMesh) continue;
+                Rec ob = f.At(b, "Object");
+                if (ob.Int("type") != ObMesh) continue;
                 Rec me = f.Deref(ob.Ptr("data"), "Mesh");
                 if (me.IsNull) { log("[blend] object '" + ob.IdName + "' has no mesh data, skipped"); continue; }
                 Rig rig = null;
                 Rec par = f.Deref(ob.Ptr("parent"), "Object");
                 if (!par.IsNull && par.Int("type") == ObArmature)
                 {
-                    ulong key = f.Ptr(b.Start - 16) == 0 ? 0 : ob.Ptr("parent");
+                    ulong key = ob.Ptr("parent");
                     if (!rigs.TryGetValue(key, out rig))
                     {
                         rig = BuildRig(f, m, par);
@@ -483,30 +489,36 @@ namespace PeakSkin
         }
 
         // The armature object becomes a node with its object matrix; its bones, in rest pose, a
-        // node tree below it. arm_mat is a bone's rest matrix in armature space.
+        // node tree below it. arm_mat is a bone's rest matrix in armature space. A bone keeps its
+        // own axes (Y along the bone) with Z negated, as the glTF exporter's bones come out after
+        // RawModel's Z mirror: C * matrix * diag(1, 1, -1), a proper rotation.
         private static Rig BuildRig(Blend f, RawModel m, Rec armOb)
         {
             var rig = new Rig();
             int top = m.AddNode(armOb.IdName, -1);
-            SetTrs(m.Nodes[top], Conv(ObjectMatrix(f, armOb, 0)));
+            Matrix4x4 ow = ObjectMatrix(f, armOb, 0);
+            SetTrs(m.Nodes[top], Conv(ow));
             Rec arm = f.Deref(armOb.Ptr("data"), "bArmature");
             if (arm.IsNull) return rig;
             var stack = new List<KeyValuePair<Rec, int>>();
             List<Rec> roots = f.List(arm.Sub("bonebase"), "Bone");
             for (int i = roots.Count - 1; i >= 0; i--) stack.Add(new KeyValuePair<Rec, int>(roots[i], top));
-            var armMat = new Dictionary<int, Matrix4x4>();
-            armMat[top] = Matrix4x4.identity;
+            var worldOf = new Dictionary<int, Matrix4x4>();
+            worldOf[top] = Conv(ow);
             // depth first, children in file order; the guard stops a looping bone tree
             while (stack.Count > 0 && rig.Nodes.Count <= f.Blocks.Count)
             {
                 Rec bone = stack[stack.Count - 1].Key;
                 int parent = stack[stack.Count - 1].Value;
                 stack.RemoveAt(stack.Count - 1);
-                Matrix4x4 am = bone.Mat("arm_mat");
+                // Conv swapped the bone's local Y and Z too: swap them back, negating Z
+                Matrix4x4 x = Conv(ow * bone.Mat("arm_mat")), w = x;
+                w.m01 = x.m02; w.m11 = x.m12; w.m21 = x.m22;
+                w.m02 = -x.m01; w.m12 = -x.m11; w.m22 = -x.m21;
                 string name = bone.Str("name");
                 int n = m.AddNode(name, parent);
-                SetTrs(m.Nodes[n], Conv(RawModel.Inv(armMat[parent]) * am));
-                armMat[n] = am;
+                SetTrs(m.Nodes[n], RawModel.Inv(worldOf[parent]) * w);
+                worldOf[n] = w;
                 if (!rig.Slot.ContainsKey(name)) rig.Slot[name] = rig.Nodes.Count;
                 rig.Nodes.Add(n);
                 List<Rec> kids = f.List(bone.Sub("childbase"), "Bone");
@@ -601,10 +613,12 @@ namespace PeakSkin
         {
             var all = new List<Layer>();
             for (int i = 0; i < ls.Count; i++)
-                if (ls[i].Type == type && ls[i].Data != 0 && (name == null || ls[i].Name == name)) all.Add(ls[i]);
+                if (ls[i].Type == type && (name == null || ls[i].Name == name)) all.Add(ls[i]);
             if (all.Count == 0) return null;
+            // every layer of a type carries the index of the type's active one
             int a = all[0].Active;
-            return a >= 0 && a < all.Count ? all[a] : all[0];
+            Layer got = a >= 0 && a < all.Count ? all[a] : all[0];
+            return got.Data != 0 ? got : null;
         }
 
         private static void ReadMesh(Blend f, RawModel m, Rec ob, Rec me, Rig rig, RMesh mesh,
@@ -619,21 +633,23 @@ namespace PeakSkin
             List<Layer> pl = Layers(f, me.Sub(me.Pick("pdata", "face_data")));
             List<Layer> ll = Layers(f, me.Sub(me.Pick("ldata", "corner_data")));
 
-            // positions, into world space
-            Matrix4x4 world = ObjectMatrix(f, ob, 0);
-            var pos = new Vector3[nv];
+            // Positions, into world space. Each array is allocated only once its block is known to
+            // hold it, so a broken count cannot ask for gigabytes.
+            Vector3[] pos;
             Layer L = Find(vl, CdPropFloat3, "position");
             Struct st;
             int at;
             if (L != null)
             {
                 at = f.Array(L.Data, 12, nv, what + " positions");
+                pos = new Vector3[nv];
                 for (int i = 0; i < nv; i++) pos[i] = new Vector3(f.F32(at + i * 12), f.F32(at + i * 12 + 4), f.F32(at + i * 12 + 8));
             }
             else if ((L = Find(vl, CdMVert, null)) != null)
             {
                 st = f.Get("MVert");
                 at = f.Array(L.Data, st.Size, nv, what + " vertices");
+                pos = new Vector3[nv];
                 for (int i = 0; i < nv; i++)
                 {
                     var r = new Rec(f, st, at + i * st.Size);
@@ -641,56 +657,63 @@ namespace PeakSkin
                 }
             }
             else throw new Bad(what + " has no vertex positions");
+            Matrix4x4 world = ObjectMatrix(f, ob, 0);
             for (int i = 0; i < nv; i++) pos[i] = world.MultiplyPoint3x4(pos[i]);
 
             // corners: the vertex of each
-            var cv = new int[nl];
+            int[] cv;
             if ((L = Find(ll, CdPropInt32, ".corner_vert")) != null)
             {
                 at = f.Array(L.Data, 4, nl, what + " corners");
+                cv = new int[nl];
                 for (int i = 0; i < nl; i++) cv[i] = f.I32(at + i * 4);
             }
             else if ((L = Find(ll, CdMLoop, null)) != null)
             {
                 st = f.Get("MLoop");
                 at = f.Array(L.Data, st.Size, nl, what + " loops");
+                cv = new int[nl];
                 for (int i = 0; i < nl; i++) cv[i] = new Rec(f, st, at + i * st.Size).Int("v");
             }
             else throw new Bad(what + " has no corners");
             for (int i = 0; i < nl; i++)
                 if (cv[i] < 0 || cv[i] >= nv) throw new Bad(what + ": corner " + i + " names vertex " + cv[i] + " of " + nv);
 
-            // faces: first corner, material, smooth flag
-            var start = new int[nf + 1];
+            // faces: first corner, corner count, material, smooth flag
+            L = Find(pl, CdMPoly, null);
+            st = L != null ? f.Get("MPoly") : null;
+            at = L != null ? f.Array(L.Data, st.Size, nf, what + " polygons")
+                : f.Array(me.Ptr(me.Pick("poly_offset_indices", "face_offset_indices")), 4, nf + 1, what + " face offsets");
+            var first = new int[nf];
+            var count = new int[nf];
             var fmat = new int[nf];
             var smooth = new bool[nf];
-            if ((L = Find(pl, CdMPoly, null)) != null)
+            if (L != null)
             {
-                st = f.Get("MPoly");
-                at = f.Array(L.Data, st.Size, nf, what + " polygons");
                 for (int i = 0; i < nf; i++)
                 {
                     var r = new Rec(f, st, at + i * st.Size);
-                    start[i] = r.Int("loopstart");
-                    if (i > 0 && start[i] != start[i - 1] + new Rec(f, st, at + (i - 1) * st.Size).Int("totloop"))
-                        throw new Bad(what + ": polygon " + i + " does not follow the one before");
+                    first[i] = r.Int("loopstart");
+                    count[i] = r.Int("totloop");
                     fmat[i] = r.Int("mat_nr");
                     smooth[i] = (r.Int("flag") & 1) != 0;
                 }
-                start[nf] = start[nf - 1] + new Rec(f, st, at + (nf - 1) * st.Size).Int("totloop");
             }
             else
             {
-                at = f.Array(me.Ptr(me.Pick("poly_offset_indices", "face_offset_indices")), 4, nf + 1, what + " face offsets");
-                for (int i = 0; i <= nf; i++) start[i] = f.I32(at + i * 4);
+                for (int i = 0; i < nf; i++)
+                {
+                    first[i] = f.I32(at + i * 4);
+                    count[i] = f.I32(at + i * 4 + 4) - first[i];
+                }
                 // without a sharp_face attribute every face is smooth
                 Layer sh = Find(pl, CdPropBool, "sharp_face");
                 int sat = sh == null ? -1 : f.Array(sh.Data, 1, nf, what + " sharp faces");
                 for (int i = 0; i < nf; i++) smooth[i] = sat < 0 || f.D[sat + i] == 0;
             }
             for (int i = 0; i < nf; i++)
-                if (start[i] < 0 || start[i + 1] > nl || start[i + 1] - start[i] < 3 && start[i + 1] - start[i] >= 0 && false || start[i + 1] < start[i])
-                    throw new Bad(what + ": face " + i + " has corners " + start[i] + ".." + start[i + 1] + " of " + nl);
+                if (first[i] < 0 || count[i] < 0 || count[i] > nl - first[i])
+                    throw new Bad(what + ": face " + i + " has corners " + first[i] + ".." + (first[i] + count[i]) + " of " + nl);
             if ((L = Find(pl, CdPropInt32, "material_index")) != null)
             {
                 at = f.Array(L.Data, 4, nf, what + " material indices");
@@ -723,23 +746,23 @@ namespace PeakSkin
             for (int i = 0; i < nf; i++)
             {
                 Vector3 s = Vector3.zero;
-                for (int c = start[i]; c < start[i + 1]; c++)
+                for (int k = 0; k < count[i]; k++)
                 {
-                    Vector3 a = pos[cv[c]], b = pos[cv[c + 1 < start[i + 1] ? c + 1 : start[i]]];
+                    Vector3 a = pos[cv[first[i] + k]], b = pos[cv[first[i] + (k + 1) % count[i]]];
                     s += new Vector3((a.y - b.y) * (a.z + b.z), (a.z - b.z) * (a.x + b.x), (a.x - b.x) * (a.y + b.y));
                 }
                 fn[i] = s;
-                for (int c = start[i]; c < start[i + 1]; c++) vn[cv[c]] += s;
+                for (int k = 0; k < count[i]; k++) vn[cv[first[i] + k]] += s;
             }
 
-            List<KeyValuePair<string, int>[]> weights = rig == null ? null : Weights(f, ob, me, vl, nv, rig, what);
+            BoneWeight[] weights = rig == null || rig.Nodes.Count == 0 ? null : Weights(f, ob, me, vl, nv, rig, what);
             int[] slots = MaterialSlots(f, m, me, mats, texes, baseDir, log);
 
             // one primitive per material index, in index order; faces fanned from their first corner
             var used = new SortedDictionary<int, List<int>>();
             for (int i = 0; i < nf; i++)
             {
-                if (start[i + 1] - start[i] < 3) continue;
+                if (count[i] < 3) continue;
                 List<int> list;
                 if (!used.TryGetValue(fmat[i], out list)) used[fmat[i]] = list = new List<int>();
                 list.Add(i);
@@ -755,7 +778,7 @@ namespace PeakSkin
                 var idx = new int[3];
                 foreach (int face in kv.Value)
                 {
-                    int s0 = start[face], len = start[face + 1] - s0;
+                    int s0 = first[face], len = count[face];
                     for (int j = 1; j + 1 < len; j++)
                     {
                         idx[0] = s0; idx[1] = s0 + j; idx[2] = s0 + j + 1;
@@ -784,27 +807,200 @@ namespace PeakSkin
                     Nrm = nrm.ToArray(),
                     Uv = uvs.ToArray(),
                     Tri = tri.ToArray(),
-                    Mat = kv.Key >= 0 && kv.Key < slots.Length ? slots[kv.Key] : (slots.Length > 0 ? slots[slots.Length - 1] : -1)
+                    // an index past the slots takes the last one, as Blender clamps it
+                    Mat = slots.Length == 0 ? -1 : slots[Math.Max(0, Math.Min(kv.Key, slots.Length - 1))]
                 };
-                if (weights != null) Skin(prim, src, weights, rig);
+                if (weights != null)
+                {
+                    prim.Joints = rig.Nodes.ToArray();
+                    prim.Weights = new BoneWeight[src.Count];
+                    for (int i = 0; i < src.Count; i++) prim.Weights[i] = weights[src[i]];
+                }
                 mesh.Prims.Add(prim);
             }
         }
 
-        // Per vertex: the (vertex group name, weight) pairs of its deform weights.
-        private static List<KeyValuePair<string, int>[]> Weights(Blend f, Rec ob, Rec me, List<Layer> vl, int nv, Rig rig, string what)
+        // Per vertex: its four largest deform weights on groups named after a bone, as slots in
+        // rig.Nodes. A vertex without any is bound fully to the first (root) bone.
+        private static BoneWeight[] Weights(Blend f, Rec ob, Rec me, List<Layer> vl, int nv, Rig rig, string what)
         {
-            return null;
+            // vertex group names live on the mesh since 3.0, on the object before
+            Rec names = me.Has("vertex_group_names") ? me.Sub("vertex_group_names") : ob.Sub("defbase");
+            List<Rec> groups = f.List(names, "bDeformGroup");
+            var slotOf = new int[groups.Count];
+            for (int g = 0; g < groups.Count; g++)
+            {
+                int sl;
+                slotOf[g] = rig.Slot.TryGetValue(groups[g].Str("name"), out sl) ? sl : -1;
+            }
+            var bw = new BoneWeight[nv];
+            for (int i = 0; i < nv; i++) bw[i].weight0 = 1f;
+            Layer L = Find(vl, CdDeformVert, null);
+            if (L == null) return bw;
+            Struct dv = f.Get("MDeformVert"), dw = f.Get("MDeformWeight");
+            int at = f.Array(L.Data, dv.Size, nv, what + " deform weights");
+            var ts = new int[4];
+            var tw = new float[4];
+            for (int i = 0; i < nv; i++)
+            {
+                var r = new Rec(f, dv, at + i * dv.Size);
+                int n = r.Int("totweight"), got = 0;
+                if (n <= 0) continue;
+                int wat = f.Array(r.Ptr("dw"), dw.Size, n, what + " weights of vertex " + i);
+                for (int k = 0; k < n; k++)
+                {
+                    var w = new Rec(f, dw, wat + k * dw.Size);
+                    int g = w.Int("def_nr");
+                    float x = w.Flt("weight", 0);
+                    if (g < 0 || g >= slotOf.Length || slotOf[g] < 0 || !(x > 0)) continue;
+                    // kept sorted, largest first; a fifth weight replaces the smallest if bigger
+                    int j;
+                    if (got < 4) j = got++;
+                    else if (x > tw[3]) j = 3;
+                    else continue;
+                    ts[j] = slotOf[g];
+                    tw[j] = x;
+                    for (; j > 0 && tw[j] > tw[j - 1]; j--)
+                    {
+                        int a = ts[j]; ts[j] = ts[j - 1]; ts[j - 1] = a;
+                        float b = tw[j]; tw[j] = tw[j - 1]; tw[j - 1] = b;
+                    }
+                }
+                if (got == 0) continue;
+                float sum = 0;
+                for (int k = 0; k < got; k++) sum += tw[k];
+                var o = new BoneWeight();
+                o.boneIndex0 = ts[0]; o.weight0 = tw[0] / sum;
+                if (got > 1) { o.boneIndex1 = ts[1]; o.weight1 = tw[1] / sum; }
+                if (got > 2) { o.boneIndex2 = ts[2]; o.weight2 = tw[2] / sum; }
+                if (got > 3) { o.boneIndex3 = ts[3]; o.weight3 = tw[3] / sum; }
+                bw[i] = o;
+            }
+            return bw;
         }
 
-        private static void Skin(RPrim prim, List<int> src, List<KeyValuePair<string, int>[]> weights, Rig rig)
-        {
-        }
-
+        // Material slots of the mesh as indices into m.Mats (-1 for an empty slot).
         private static int[] MaterialSlots(Blend f, RawModel m, Rec me, Dictionary<ulong, int> mats,
             Dictionary<ulong, int> texes, string baseDir, Action<string> log)
         {
-            return new int[0];
+            int n = me.Int("totcol");
+            if (n <= 0 || me.Ptr("mat") == 0) return new int[0];
+            int at = f.Array(me.Ptr("mat"), f.PtrSize, n, "material slots of mesh '" + me.IdName + "'");
+            var slots = new int[n];
+            for (int i = 0; i < n; i++)
+            {
+                ulong p = f.Ptr(at + i * f.PtrSize);
+                int got;
+                if (mats.TryGetValue(p, out got)) { slots[i] = got; continue; }
+                Rec ma = f.Deref(p, "Material");
+                slots[i] = ma.IsNull ? -1 : m.AddMat(Material(f, m, ma, texes, baseDir, log));
+                mats[p] = slots[i];
+            }
+            return slots;
+        }
+
+        // Name and base colour: the Principled BSDF's Base Color when the material uses nodes,
+        // else its viewport colour. The texture is the image node feeding Base Color (or, through
+        // other nodes, the tree's first image node); a textured colour is white, as the glTF
+        // exporter writes it.
+        private static RMat Material(Blend f, RawModel m, Rec ma, Dictionary<ulong, int> texes, string baseDir, Action<string> log)
+        {
+            var mat = new RMat { Name = ma.IdName };
+            if (ma.Has("r")) mat.Color = new Color(ma.Flt("r", 0), ma.Flt("g", 0), ma.Flt("b", 0), 1f);
+            Rec tree = ma.Has("nodetree") && (!ma.Has("use_nodes") || ma.Int("use_nodes") != 0)
+                ? f.Deref(ma.Ptr("nodetree"), "bNodeTree") : default(Rec);
+            if (tree.IsNull) return mat;
+            ulong anyImage = 0, baseImage = 0;
+            bool principled = false, linked = false;
+            foreach (Rec node in f.List(tree.Sub("nodes"), "bNode"))
+            {
+                string kind = node.Str("idname");
+                if (kind == "ShaderNodeTexImage" && anyImage == 0) anyImage = node.Ptr("id");
+                if (kind != "ShaderNodeBsdfPrincipled" || principled) continue;
+                principled = true;
+                foreach (Rec sock in f.List(node.Sub("inputs"), "bNodeSocket"))
+                {
+                    if (sock.Str("name") != "Base Color") continue;
+                    Rec link = f.Deref(sock.Ptr("link"), "bNodeLink");
+                    if (link.IsNull)
+                    {
+                        Rec v = f.Deref(sock.Ptr("default_value"), "bNodeSocketValueRGBA");
+                        if (!v.IsNull) mat.Color = new Color(v.Flt("value", 0), v.Flt("value", 1), v.Flt("value", 2), 1f);
+                        continue;
+                    }
+                    linked = true;
+                    Rec from = f.Deref(link.Ptr("fromnode"), "bNode");
+                    if (!from.IsNull && from.Str("idname") == "ShaderNodeTexImage") baseImage = from.Ptr("id");
+                }
+            }
+            ulong img = baseImage != 0 ? baseImage : (!principled || linked ? anyImage : 0);
+            if (img == 0) return mat;
+            int got;
+            if (!texes.TryGetValue(img, out got))
+            {
+                Rec im = f.Deref(img, "Image");
+                got = im.IsNull ? -1 : Texture(f, m, im, baseDir, log);
+                texes[img] = got;
+            }
+            mat.Tex = got;
+            if (got >= 0 && linked) mat.Color = Color.white;
+            return mat;
+        }
+
+        // The image's packed bytes, else its file, looked for under baseDir only.
+        private static int Texture(Blend f, RawModel m, Rec im, string baseDir, Action<string> log)
+        {
+            string path = im.Str(im.Pick("filepath", "name"));
+            string label = Path.GetFileName(path.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar));
+            if (string.IsNullOrEmpty(label)) label = im.IdName;
+            ulong pf = 0;
+            if (im.Has("packedfiles"))
+            {
+                List<Rec> packs = f.List(im.Sub("packedfiles"), "ImagePackedFile");
+                if (packs.Count > 0) pf = packs[0].Ptr("packedfile");
+            }
+            if (pf == 0 && im.Has("packedfile")) pf = im.Ptr("packedfile");
+            Rec pr = f.Deref(pf, "PackedFile");
+            byte[] data;
+            if (!pr.IsNull)
+            {
+                int size = pr.Int("size");
+                int at = f.Array(pr.Ptr("data"), 1, size, "packed image '" + label + "'");
+                data = new byte[size];
+                Buffer.BlockCopy(f.D, at, data, 0, size);
+            }
+            else
+            {
+                data = ReadUnder(baseDir, path);
+                if (data == null) { log("[blend] texture '" + label + "' is not packed and not found under the model folder"); return -1; }
+            }
+            byte[] conv = TexCodec.ToPngOrJpeg(data);
+            if (conv == null) { log("[blend] texture '" + label + "' is not png/jpeg/tga/bmp, skipped"); return -1; }
+            return m.AddTex(new RTex { Name = label, Data = conv });
+        }
+
+        // "//" starts a path relative to the .blend; an absolute or escaping path is tried by its
+        // file name in baseDir instead.
+        private static byte[] ReadUnder(string baseDir, string path)
+        {
+            if (string.IsNullOrEmpty(path)) return null;
+            string r = (path.StartsWith("//", StringComparison.Ordinal) ? path.Substring(2) : path)
+                .Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar);
+            var tries = new List<string>();
+            if (!Path.IsPathRooted(r)) tries.Add(Path.Combine(baseDir, r));
+            tries.Add(Path.Combine(baseDir, Path.GetFileName(r)));
+            try
+            {
+                string root = Path.GetFullPath(baseDir);
+                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)) root += Path.DirectorySeparatorChar;
+                foreach (string t in tries)
+                {
+                    string full = Path.GetFullPath(t);
+                    if (full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && File.Exists(full)) return File.ReadAllBytes(full);
+                }
+            }
+            catch (Exception) { }
+            return null;
         }
     }
 }

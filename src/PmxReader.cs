@@ -65,7 +65,7 @@ namespace PeakSkin
             int addUv = g[1];
             for (int i = 2; i < 8; i++)
                 if (g[i] != 1 && g[i] != 2 && g[i] != 4) throw new InvalidDataException("index size " + g[i] + " in header");
-            int vSize = g[2], tSize = g[3], mSize = g[4], bSize = g[5];
+            int vSize = g[2], tSize = g[3], bSize = g[5];     // material, morph, rigid body: later sections
             string modelName = r.Text();
             r.Text(); r.Text(); r.Text();          // universal name, comments
 

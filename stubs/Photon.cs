@@ -2,7 +2,6 @@
 // (ExitGames.Client.Photon): an in-process room that plays the server's part. Every player object is shared by
 // all clients of the process, so a property set by one player is seen by everyone at once. JoinRoom(int),
 // AddPlayer and LeaveRoom are host-only, for the host example and the tests.
-using System.Collections;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
@@ -12,14 +11,14 @@ namespace ExitGames.Client.Photon
 {
     /// <summary>
     /// As in Photon, a Dictionary whose enumerator yields DictionaryEntry, so
-    /// `foreach (DictionaryEntry e in h)` compiles.
+    /// `foreach (System.Collections.DictionaryEntry e in h)` compiles.
     /// </summary>
     public class Hashtable : Dictionary<object, object>
     {
-        public new IEnumerator<DictionaryEntry> GetEnumerator()
+        public new IEnumerator<System.Collections.DictionaryEntry> GetEnumerator()
         {
             foreach (KeyValuePair<object, object> kv in (Dictionary<object, object>)this)
-                yield return new DictionaryEntry(kv.Key, kv.Value);
+                yield return new System.Collections.DictionaryEntry(kv.Key, kv.Value);
         }
     }
 }
@@ -57,7 +56,7 @@ namespace Photon.Realtime
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null)
         {
             if (propertiesToSet == null) return false;
-            foreach (DictionaryEntry e in propertiesToSet)
+            foreach (System.Collections.DictionaryEntry e in propertiesToSet)
             {
                 if (e.Value == null) CustomProperties.Remove(e.Key);
                 else CustomProperties[e.Key] = e.Value;

@@ -127,6 +127,16 @@ namespace PeakSkin.Tests
         }
 
         [Fact]
+        public void SyntheticBiped_KeepsAHipsBoneTheModelHas()
+        {
+            var m = new RawModel();
+            m.Bones["hips"] = m.AddNode("hips", -1);
+            HumanRig.SyntheticBiped(m, new Bounds(Vector3.zero, Vector3.one));
+            Assert.Single(m.Nodes);
+            Assert.Equal(0, m.Bones["hips"]);
+        }
+
+        [Fact]
         public void BonePairs_AimChildrenComeFirst_AndModelBonesAreUnique()
         {
             var game = Enumerable.Range(0, BonePairs.Pairs.GetLength(0)).Select(i => BonePairs.Pairs[i, 0]).ToList();
