@@ -2,7 +2,7 @@
 // on the command line. Everything the plug-in logs goes to standard output.
 //   dotnet run --project example -- <game folder> [steps]
 // Steps: frames:N  key:K  click:<button text>  slide:<label>=<value>  pose:armsdown|tpose
-//        peer:<actor>:<model file in skin>|none[:<tune>]  camera:head|behind  screen  quit
+//        peer:<actor>:<model file in skin>|none|<id>[:<tune>]  camera:head|behind  screen  quit
 using System;
 using System.Globalization;
 using System.IO;
@@ -114,12 +114,11 @@ void Peer(string arg)
     int actor = int.Parse(p[0], CultureInfo.InvariantCulture);
     var player = PhotonNetwork.AddPlayer(actor);
     GameWorld.Spawn(actor, new Vector3(1.5f * (actor - 1), 0f, 2f), false);
-    string id = p[1] == NetSync.VanillaMarker
-        ? NetSync.VanillaMarker
-        : ModelCatalog.IdOf(Path.Combine(Plugin.SkinDir, p[1]));
-    if (id == null) Console.WriteLine("  (no such model in the skin folder: " + p[1] + "; announcing none)");
+    // A file in the skin folder is announced by its id; anything else (`none`, or an id not held here) as it is.
+    string file = Path.Combine(Plugin.SkinDir, p[1]);
+    string id = File.Exists(file) ? ModelCatalog.IdOf(file) : p[1];
     var props = new Hashtable();
-    props[NetSync.Key] = id ?? NetSync.VanillaMarker;
+    props[NetSync.Key] = id;
     if (p.Length > 2) props[NetSync.TuneKey] = p[2];
     player.SetCustomProperties(props);
     EngineHost.RunFrames(60);

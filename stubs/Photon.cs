@@ -15,6 +15,18 @@ namespace ExitGames.Client.Photon
     /// </summary>
     public class Hashtable : Dictionary<object, object>
     {
+        /// <summary>As in Photon, a missing key reads as null instead of throwing.</summary>
+        public new object this[object key]
+        {
+            get
+            {
+                object v;
+                TryGetValue(key, out v);
+                return v;
+            }
+            set { base[key] = value; }
+        }
+
         public new IEnumerator<System.Collections.DictionaryEntry> GetEnumerator()
         {
             foreach (KeyValuePair<object, object> kv in (Dictionary<object, object>)this)

@@ -124,7 +124,7 @@ namespace PeakSkin.Tests
                 "Object: ID id; short type; short rotmode; void *data; Object *parent; float loc[3]; float rot[3]; float size[3]" + (obmat ? "; float obmat[4][4]" : ""));
             var verts = new[] { 0f, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0, 1, 2, 0, 0 };
             f.Block("OB", 1, f.Rec("Object", "id.name", "OBThing", "type", 1, "rotmode", 1, "data", 2L,
-                "loc", new[] { 1f, 2, 5 }, "rot", new[] { 0, 0, (float)Math.PI / 2 }, "size", new[] { 1f, 1, 1 },
+                "loc", obmat ? new float[3] : new[] { 1f, 2, 5 }, "rot", new[] { 0, 0, (float)Math.PI / 2 }, "size", new[] { 1f, 1, 1 },
                 "obmat", new[] { 0f, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 1, 2, 5, 1 }));
             f.Block("ME", 2, f.Rec("Mesh", "id.name", "METhing", "mat", 3L, "totcol", 2, "totvert", 5, "totpoly", 2, "totloop", 7,
                 "vdata.layers", 10L, "vdata.totlayer", 1, "pdata.layers", 11L, "pdata.totlayer", 1,
@@ -156,6 +156,29 @@ namespace PeakSkin.Tests
             Assert.True(fan(p[0], new[] { 1, 4, 2 }));
             Assert.True(fan(p[1], new[] { 0, 1, 2, 0, 2, 3 }));
             Assert.Equal(new Vector2(0.3f, 1 - 0.35f), p[1].Uv[p[1].Tri[5]]);
+        }
+
+        // The sample with its image unpacked (Image.packedfile and packedfiles zeroed, at offsets
+        // from the file's catalogue) and its path changed: the file is read from under baseDir only.
+        [Theory]
+        [InlineData("//humanoid_body.png", true)]
+        [InlineData("//../humanoid_body.png", false)]
+        public void UnpackedTexture_IsReadFromUnderTheModelFolderOnly(string path, bool inside)
+        {
+            byte[] b = Plain();
+            int im = Encoding.ASCII.GetString(b).IndexOf("IMhumanoid_body.png", StringComparison.Ordinal) - 40;
+            Array.Clear(b, im + 1344, 16);
+            Encoding.ASCII.GetBytes(path + "\0").CopyTo(b, im + 192);
+            string dir = Path.Combine(Path.GetTempPath(), "blendtest_" + Guid.NewGuid().ToString("N"), "model");
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(inside ? dir : Path.GetDirectoryName(dir), "humanoid_body.png"),
+                new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13 });
+            var log = new List<string>();
+            RawModel m = BlendReader.Read(b, dir, log.Add);
+            Directory.Delete(Path.GetDirectoryName(dir), true);
+
+            Assert.Equal(inside ? 0 : -1, m.Mats[0].Tex);
+            Assert.Equal(inside, !log.Contains("[blend] texture 'humanoid_body.png' is not packed and not found under the model folder"));
         }
 
         [Theory]
