@@ -109,7 +109,9 @@ namespace PeakSkin.Tests
 
         // Blender 4.x layout: position, .corner_vert, material_index and a float2 UV map as named
         // attributes, faces from poly_offset_indices; the object matrix given as obmat (8-byte
-        // pointers) or, as files from 4.2 on keep it, as loc/rot/size (4-byte pointers).
+        // pointers) or, as files from 4.2 on keep it, as loc/rot/size (4-byte pointers). Parented
+        // to an armature of five bones b0..b4; vertex 0 has six weights, one on a group that
+        // names no bone.
         [Theory]
         [InlineData(8, true)]
         [InlineData(4, false)]
@@ -119,20 +121,37 @@ namespace PeakSkin.Tests
                 "ID: char name[66]",
                 "CustomDataLayer: int type; int active; char name[68]; void *data",
                 "CustomData: CustomDataLayer *layers; int totlayer",
+                "ListBase: void *first; void *last",
+                "Bone: Bone *next; char name[64]; ListBase childbase; float arm_mat[4][4]",
+                "bArmature: ID id; ListBase bonebase",
+                "bDeformGroup: bDeformGroup *next; char name[64]",
+                "MDeformWeight: int def_nr; float weight",
+                "MDeformVert: MDeformWeight *dw; int totweight",
                 "Material: ID id; float r; float g; float b",
-                "Mesh: ID id; Material **mat; short totcol; int totvert; int totpoly; int totloop; CustomData vdata; CustomData pdata; CustomData ldata; int *poly_offset_indices",
+                "Mesh: ID id; Material **mat; short totcol; int totvert; int totpoly; int totloop; CustomData vdata; CustomData pdata; CustomData ldata; int *poly_offset_indices; ListBase vertex_group_names",
                 "Object: ID id; short type; short rotmode; void *data; Object *parent; float loc[3]; float rot[3]; float size[3]" + (obmat ? "; float obmat[4][4]" : ""));
             var verts = new[] { 0f, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0, 1, 2, 0, 0 };
-            f.Block("OB", 1, f.Rec("Object", "id.name", "OBThing", "type", 1, "rotmode", 1, "data", 2L,
+            var one = new[] { 1f, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+            f.Block("OB", 6, f.Rec("Object", "id.name", "OBRig", "type", 25, "rotmode", 1, "data", 7L, "size", new[] { 1f, 1, 1 }, "obmat", one));
+            f.Block("AR", 7, f.Rec("bArmature", "bonebase.first", 40L));
+            for (int i = 0; i < 6; i++)
+            {
+                if (i < 5) f.Block("DATA", 40 + i, f.Rec("Bone", "next", i < 4 ? 41L + i : 0L, "name", "b" + i, "arm_mat", one));
+                f.Block("DATA", 50 + i, f.Rec("bDeformGroup", "next", i < 5 ? 51L + i : 0L, "name", i < 5 ? "b" + i : "none"));
+            }
+            f.Block("DATA", 30, f.Rec("MDeformVert", "dw", 31L, "totweight", 6).Concat(new byte[4 * (ptr + 4)]).ToArray());
+            f.Block("DATA", 31, Enumerable.Range(5, 6).SelectMany(g => f.Rec("MDeformWeight", "def_nr", g % 6, "weight", g == 5 ? 0.9f : 0.1f * (g % 6 + 1))).ToArray());
+            f.Block("OB", 1, f.Rec("Object", "id.name", "OBThing", "type", 1, "rotmode", 1, "data", 2L, "parent", 6L,
                 "loc", obmat ? new float[3] : new[] { 1f, 2, 5 }, "rot", new[] { 0, 0, (float)Math.PI / 2 }, "size", new[] { 1f, 1, 1 },
                 "obmat", new[] { 0f, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 1, 2, 5, 1 }));
             f.Block("ME", 2, f.Rec("Mesh", "id.name", "METhing", "mat", 3L, "totcol", 2, "totvert", 5, "totpoly", 2, "totloop", 7,
-                "vdata.layers", 10L, "vdata.totlayer", 1, "pdata.layers", 11L, "pdata.totlayer", 1,
+                "vdata.layers", 10L, "vdata.totlayer", 2, "vertex_group_names.first", 50L, "pdata.layers", 11L, "pdata.totlayer", 1,
                 "ldata.layers", 12L, "ldata.totlayer", 2, "poly_offset_indices", 13L));
             f.Block("DATA", 3, f.Ptrs(4, 5));
             f.Block("MA", 4, f.Rec("Material", "id.name", "MAred", "r", 1f, "g", 0f, "b", 0f));
             f.Block("MA", 5, f.Rec("Material", "id.name", "MAblue", "r", 0f, "g", 0f, "b", 1f));
-            f.Block("DATA", 10, f.Rec("CustomDataLayer", "type", 48, "name", "position", "data", 20L));
+            f.Block("DATA", 10, f.Rec("CustomDataLayer", "type", 48, "name", "position", "data", 20L)
+                .Concat(f.Rec("CustomDataLayer", "type", 2, "data", 30L)).ToArray());
             f.Block("DATA", 11, f.Rec("CustomDataLayer", "type", 11, "name", "material_index", "data", 21L));
             f.Block("DATA", 12, f.Rec("CustomDataLayer", "type", 11, "name", ".corner_vert", "data", 22L)
                 .Concat(f.Rec("CustomDataLayer", "type", 49, "name", "UVMap", "data", 23L)).ToArray());
@@ -156,6 +175,12 @@ namespace PeakSkin.Tests
             Assert.True(fan(p[0], new[] { 1, 4, 2 }));
             Assert.True(fan(p[1], new[] { 0, 1, 2, 0, 2, 3 }));
             Assert.Equal(new Vector2(0.3f, 1 - 0.35f), p[1].Uv[p[1].Tri[5]]);
+            // vertex 0: the four largest bone weights, renormalised; vertex 4 has none: root bone
+            BoneWeight w = p[1].Weights[p[1].Tri[0]];
+            Func<int, string> bone = k => m.Nodes[p[1].Joints[k]].Name;
+            Assert.Equal(new[] { "b4", "b3", "b2", "b1" }, new[] { w.boneIndex0, w.boneIndex1, w.boneIndex2, w.boneIndex3 }.Select(bone));
+            Assert.Equal(0.5f / 1.4f, w.weight0, 5);
+            Assert.Equal("b0", bone(p[0].Weights[p[0].Tri[1]].boneIndex0));
         }
 
         // The sample with its image unpacked (Image.packedfile and packedfiles zeroed, at offsets

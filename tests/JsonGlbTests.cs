@@ -153,9 +153,9 @@ namespace PeakSkin.Tests
         [InlineData("[{'name':'Bone_00'},{'name':'Bone_01'},{'name':'hips'}]",
             "{'VRMC_vrm':{'humanoid':{'humanBones':{'hips':{'node':0},'rightHand':{'node':1},'jaw':{'node':2}}}}}", "[]",
             "hips,hand.R,hips_orig")]
-        [InlineData("[{'name':'Hips'},{'name':'Head','mesh':0},{'name':'mixamorig:Head'},{'name':'J_Bip_C_Hips'},{'name':'LeftUpperArm'}]",
+        [InlineData("[{'name':'Hips'},{'name':'Head','mesh':0},{'name':'mixamorig:Head'},{'name':'J_Bip_C_Hips'},{'name':'LeftUpperArm'},{'name':'Chest','mesh':0}]",
             "{}", "[{'joints':[2,3,4]}]",
-            "Hips_orig,Head_orig,head,hips,upper_arm.L")]
+            "Hips_orig,Head_orig,head,hips,upper_arm.L,Chest")]
         public void Load_NamesTheHumanoidBones(string nodes, string ext, string skins, string expected)
         {
             Glb g = Glb.Load(MakeGlb("{'asset':{},'nodes':" + nodes + ",'extensions':" + ext + ",'skins':" + skins + "}", null), null);
