@@ -209,9 +209,11 @@ namespace PeakSkin
                 return Encoding.UTF8.GetString(F.D, at, n);
             }
 
+            /// <summary>An embedded struct member, such as Object.id or Mesh.vdata.</summary>
             public Rec Sub(string name)
             {
                 Field fd = Fld(name);
+                if (fd.Ptr) throw new Bad(S.Name + "." + name + " is a pointer, not a member struct");
                 return new Rec(F, F.Get(fd.Type), At + fd.Off);
             }
 
@@ -991,12 +993,14 @@ namespace PeakSkin
             tries.Add(Path.Combine(baseDir, Path.GetFileName(r)));
             try
             {
+                // the trailing separator keeps a sibling such as "models2" from passing as inside "models"
                 string root = Path.GetFullPath(baseDir);
                 if (!root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)) root += Path.DirectorySeparatorChar;
+                StringComparison cmp = Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
                 foreach (string t in tries)
                 {
                     string full = Path.GetFullPath(t);
-                    if (full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && File.Exists(full)) return File.ReadAllBytes(full);
+                    if (full.StartsWith(root, cmp) && File.Exists(full)) return File.ReadAllBytes(full);
                 }
             }
             catch (Exception) { }

@@ -129,7 +129,7 @@ namespace PeakSkin.Tests
                 "MDeformVert: MDeformWeight *dw; int totweight",
                 "Material: ID id; float r; float g; float b",
                 "Mesh: ID id; Material **mat; short totcol; int totvert; int totpoly; int totloop; CustomData vdata; CustomData pdata; CustomData ldata; int *poly_offset_indices; ListBase vertex_group_names",
-                "Object: ID id; short type; short rotmode; void *data; Object *parent; float loc[3]; float rot[3]; float size[3]" + (obmat ? "; float obmat[4][4]" : ""));
+                "Object: ID id; short type; short rotmode; void *data; Object *parent; float loc[3]; float rot[3]; float size[3]" + (obmat ? "; float obmat[4][4]" : "; float parentinv[4][4]"));
             var verts = new[] { 0f, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0, 1, 2, 0, 0 };
             var one = new[] { 1f, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
             f.Block("OB", 6, f.Rec("Object", "id.name", "OBRig", "type", 25, "rotmode", 1, "data", 7L, "size", new[] { 1f, 1, 1 }, "obmat", one));
@@ -141,7 +141,7 @@ namespace PeakSkin.Tests
             }
             f.Block("DATA", 30, f.Rec("MDeformVert", "dw", 31L, "totweight", 6).Concat(new byte[4 * (ptr + 4)]).ToArray());
             f.Block("DATA", 31, Enumerable.Range(5, 6).SelectMany(g => f.Rec("MDeformWeight", "def_nr", g % 6, "weight", g == 5 ? 0.9f : 0.1f * (g % 6 + 1))).ToArray());
-            f.Block("OB", 1, f.Rec("Object", "id.name", "OBThing", "type", 1, "rotmode", 1, "data", 2L, "parent", 6L,
+            f.Block("OB", 1, f.Rec("Object", "id.name", "OBThing", "type", 1, "rotmode", 1, "data", 2L, "parent", 6L, "parentinv", one,
                 "loc", obmat ? new float[3] : new[] { 1f, 2, 5 }, "rot", new[] { 0, 0, (float)Math.PI / 2 }, "size", new[] { 1f, 1, 1 },
                 "obmat", new[] { 0f, 1, 0, 0, -1, 0, 0, 0, 0, 0, 1, 0, 1, 2, 5, 1 }));
             f.Block("ME", 2, f.Rec("Mesh", "id.name", "METhing", "mat", 3L, "totcol", 2, "totvert", 5, "totpoly", 2, "totloop", 7,

@@ -1,0 +1,148 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using PeakSkin;
+using UnityEngine;
+using Xunit;
+
+namespace PeakSkin.Tests
+{
+    // The five slips of issue #8, each through the readers, GlbWriter, Glb and VrmFactory as the loader joins them.
+    public class SlipTests
+    {
+        // One triangle facing +Z (counter-clockwise, as OBJ and FBX have it), V rising with the height.
+        const string Obj = "v 0 0 0\nv 1 0 0\nv 0 1 0\nvt 0 0.25\nvt 1 0.25\nvt 0 0.75\nvn 0 0 1\nf 1/1/1 2/2/1 3/3/1\n";
+
+        // A binary FBX 7400 record: name, properties, children.
+        sealed class N
+        {
+            public string Name; public object[] P; public N[] K;
+            public N(string name, object[] p, params N[] k) { Name = name; P = p; K = k; }
+        }
+
+        static N Prop(string key, double x, double y, double z) { return new N("P", new object[] { key, key, "", "A", x, y, z }); }
+        static N Obj3(string kind, long id, string name, string sub, params N[] k) { return new N(kind, new object[] { id, name, sub }, k); }
+        static N C(long child, long parent) { return new N("C", new object[] { "OO", child, parent }); }
+
+        static void Put(BinaryWriter w, N n)
+        {
+            Stream s = w.BaseStream;
+            long at = s.Position;
+            w.Write(0u); w.Write((uint)n.P.Length); w.Write(0u); w.Write((byte)n.Name.Length); w.Write(Encoding.ASCII.GetBytes(n.Name));
+            long p0 = s.Position;
+            foreach (object o in n.P)
+                switch (o)
+                {
+                    case long l: w.Write((byte)'L'); w.Write(l); break;
+                    case double d: w.Write((byte)'D'); w.Write(d); break;
+                    case string t: w.Write((byte)'S'); w.Write(t.Length); w.Write(Encoding.ASCII.GetBytes(t)); break;
+                    case double[] a: w.Write((byte)'d'); w.Write(a.Length); w.Write(0); w.Write(a.Length * 8); foreach (double d in a) w.Write(d); break;
+                    case int[] a: w.Write((byte)'i'); w.Write(a.Length); w.Write(0); w.Write(a.Length * 4); foreach (int i in a) w.Write(i); break;
+                }
+            long p1 = s.Position;
+            foreach (N k in n.K) Put(w, k);
+            if (n.K.Length > 0) w.Write(new byte[13]);
+            long end = s.Position;
+            s.Position = at; w.Write((uint)end); s.Position = at + 8; w.Write((uint)(p1 - p0)); s.Position = end;
+        }
+
+        // Null "P" turned by Lcl Rotation (90, 90, 0) with child "C" at (1, 2, 3); mesh "M" holding
+        // the triangle of Obj, with materials A and B, all its polygons on the second (AllSame, one entry 1).
+        static byte[] Fbx()
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(Encoding.ASCII.GetBytes("Kaydara FBX Binary  \0\x1a\0")); w.Write(7400);
+            N geo = Obj3("Geometry", 4, "G", "Mesh",
+                new N("Vertices", new object[] { new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 } }),
+                new N("PolygonVertexIndex", new object[] { new[] { 0, 1, ~2 } }),
+                new N("LayerElementUV", new object[0], new N("MappingInformationType", new object[] { "ByPolygonVertex" }),
+                    new N("ReferenceInformationType", new object[] { "Direct" }), new N("UV", new object[] { new double[] { 0, 0.25, 1, 0.25, 0, 0.75 } })),
+                new N("LayerElementMaterial", new object[0], new N("MappingInformationType", new object[] { "AllSame" }),
+                    new N("ReferenceInformationType", new object[] { "IndexToDirect" }), new N("Materials", new object[] { new[] { 1 } })));
+            Put(w, new N("Objects", new object[0],
+                Obj3("Model", 1, "P", "Null", new N("Properties70", new object[0], Prop("Lcl Rotation", 90, 90, 0))),
+                Obj3("Model", 2, "C", "Null", new N("Properties70", new object[0], Prop("Lcl Translation", 1, 2, 3))),
+                Obj3("Model", 3, "M", "Mesh"), geo, Obj3("Material", 5, "A", ""), Obj3("Material", 6, "B", "")));
+            Put(w, new N("Connections", new object[0], C(2, 1), C(4, 3), C(5, 3), C(6, 3)));
+            w.Write(new byte[13]);
+            return ms.ToArray();
+        }
+
+        // RawModel -> GLB -> Glb -> Unity objects, as Plugin.LoadModel does; noIndices blanks the
+        // primitives' "indices" so VrmFactory makes the triangles itself.
+        static VrmModel Build(RawModel m, bool noIndices = false)
+        {
+            byte[] glb = GlbWriter.Write(m, null);
+            if (noIndices)
+                glb = Encoding.Latin1.GetBytes(Regex.Replace(Encoding.Latin1.GetString(glb), "\"indices\":\\d+,", x => new string(' ', x.Length)));
+            Shader sh = Shader.Register("Universal Render Pipeline/Unlit", "_BaseMap", "_BaseColor");
+            return VrmFactory.Build(Glb.Load(glb, s => { }), sh, true, s => { });
+        }
+
+        static Mesh MeshOf(VrmModel v) { return v.Root.GetComponentsInChildren<MeshFilter>(true)[0].sharedMesh; }
+
+        static void Near(Vector3 want, Vector3 got) { Assert.True((want - got).magnitude < 1e-4f, "want " + want + " got " + got); }
+
+        [Fact]
+        public void Trs_TranslationInTheLastColumn_BindPosesUndoTheBones()
+        {
+            var m = new RawModel();
+            int a = m.AddNode("a", -1), b = m.AddNode("b", a), n = m.AddNode("m", -1);
+            m.Nodes[a].Pos = new Vector3(0, 1, 0); m.Nodes[a].Rot = Quaternion.Euler(0, 90, 0);
+            m.Nodes[b].Pos = new Vector3(0, 0.5f, 0.25f);
+            var w = new BoneWeight { boneIndex0 = 0, weight0 = 1 };
+            var mesh = new RMesh();
+            mesh.Prims.Add(new RPrim { Pos = new[] { Vector3.zero, Vector3.right, Vector3.up }, Tri = new[] { 0, 1, 2 },
+                Weights = new[] { w, w, w }, Joints = new[] { b } });
+            m.Nodes[n].Mesh = m.AddMesh(mesh);
+            SkinnedMeshRenderer smr = Build(m).Smrs[0];
+            // At rest each bone's world matrix times its bind pose is the identity.
+            Matrix4x4 rest = smr.bones[0].localToWorldMatrix * smr.sharedMesh.bindposes[0];
+            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) Assert.Equal(r == c ? 1f : 0f, rest[r, c], 4);
+        }
+
+        [Fact]
+        public void FbxEuler_XyzOrderTurnsAboutXFirst()
+        {
+            VrmModel v = Build(FbxReader.Read(Fbx(), null, null));
+            // (1, 2, 3) about X by 90 is (1, -3, 2), then about Y by 90 (2, -3, -1); Z mirrored for Unity.
+            Near(new Vector3(2, -3, 1), v.Nodes[v.IndexOf("C")].position);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ObjAndFbxUv_TopOfTheModelSamplesTheTopOfTheTexture(bool fbx)
+        {
+            RawModel m = fbx ? FbxReader.Read(Fbx(), null, null) : ObjReader.Read(Encoding.ASCII.GetBytes(Obj), null, null);
+            Mesh me = MeshOf(Build(m));
+            Vector3[] p = me.vertices;
+            Vector2[] uv = me.uv;
+            // Unity's V, like the files', starts at the bottom of the image.
+            for (int i = 0; i < p.Length; i++) Assert.Equal(0.25f + 0.5f * p[i].y, uv[i].y, 4);
+        }
+
+        [Fact]
+        public void FbxMaterialSlot_CheckedAgainstTheMaterialsNotThePolygonArray()
+        {
+            RawModel m = FbxReader.Read(Fbx(), null, null);
+            Assert.Equal("B", m.Mats[m.Meshes[0].Prims[0].Mat].Name);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BuildMesh_FrontFacesFollowTheNormals(bool noIndices)
+        {
+            Mesh me = MeshOf(Build(ObjReader.Read(Encoding.ASCII.GetBytes(Obj), null, null), noIndices));
+            Vector3[] p = me.vertices, nr = me.normals;
+            int[] t = me.triangles;
+            Assert.NotEmpty(t);
+            // Unity's front is clockwise: its normal is cross(b - a, c - a).
+            for (int i = 0; i < t.Length; i += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(p[t[i + 1]] - p[t[i]], p[t[i + 2]] - p[t[i]]), nr[t[i]]) > 0, "triangle " + i / 3);
+        }
+    }
+}
