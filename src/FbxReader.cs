@@ -1092,7 +1092,9 @@ namespace PeakSkin
             {
                 int a = prim.Tri[t], b = prim.Tri[t + 1], c = prim.Tri[t + 2];
                 if (a < 0 || b < 0 || c < 0 || a >= acc.Length || b >= acc.Length || c >= acc.Length) continue;
-                Vector3 face = Vector3.Cross(prim.Pos[b] - prim.Pos[a], prim.Pos[c] - prim.Pos[a]);
+                // Positions are already mirrored on Z, which turns the cross product around, so
+                // its operands are swapped to keep the normal outward.
+                Vector3 face = Vector3.Cross(prim.Pos[c] - prim.Pos[a], prim.Pos[b] - prim.Pos[a]);
                 acc[a] += face;
                 acc[b] += face;
                 acc[c] += face;

@@ -131,12 +131,15 @@ namespace PeakSkin.Tests
             Assert.Equal("B", m.Mats[m.Meshes[0].Prims[0].Mat].Name);
         }
 
+        // The FBX row carries no normals, so FbxReader makes them from the faces.
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void BuildMesh_FrontFacesFollowTheNormals(bool noIndices)
+        [InlineData(false, false)]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void BuildMesh_FrontFacesFollowTheNormals(bool fbx, bool noIndices)
         {
-            Mesh me = MeshOf(Build(ObjReader.Read(Encoding.ASCII.GetBytes(Obj), null, null), noIndices));
+            RawModel m = fbx ? FbxReader.Read(Fbx(), null, null) : ObjReader.Read(Encoding.ASCII.GetBytes(Obj), null, null);
+            Mesh me = MeshOf(Build(m, noIndices));
             Vector3[] p = me.vertices, nr = me.normals;
             int[] t = me.triangles;
             Assert.NotEmpty(t);
