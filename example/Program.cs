@@ -63,14 +63,13 @@ for (int i = 1; i < args.Length; i++)
             EngineHost.RunFrame();
             break;
         case "click":
-            EngineHost.Click(arg);
-            RunUntilShown("[button] " + arg, true);
+            RunUntilShown("[button] " + arg, true, () => EngineHost.Click(arg));
             break;
         case "slide":
             int eq = arg.LastIndexOf('=');
             string label = arg.Substring(0, eq);
-            EngineHost.Slide(label, float.Parse(arg.Substring(eq + 1), CultureInfo.InvariantCulture));
-            RunUntilShown("[label] " + label, false);
+            float value = float.Parse(arg.Substring(eq + 1), CultureInfo.InvariantCulture);
+            RunUntilShown("[label] " + label, false, () => EngineHost.Slide(label, value));
             break;
         case "pose":
             GameWorld.Pose(local, arg);
@@ -94,12 +93,13 @@ for (int i = 1; i < args.Length; i++)
 EngineHost.RunFrames(30);
 return 0;
 
-// A queued click or slide lands in the next frame that draws its button or label, so frames run until one shows
-// it (the button's exact text, or a label starting with the given text), at most five.
-void RunUntilShown(string want, bool exact)
+// A click or slide lasts one frame, so it is queued again each frame until one shows its button (exact text) or
+// label (starting with the given text), at most five.
+void RunUntilShown(string want, bool exact, Action queue)
 {
     for (int f = 0; f < 5; f++)
     {
+        queue();
         EngineHost.RunFrame();
         foreach (string line in EngineHost.Screen)
             if (exact ? line == want : line.StartsWith(want, StringComparison.Ordinal)) return;

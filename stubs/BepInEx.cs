@@ -130,7 +130,6 @@ namespace BepInEx.Configuration
 
         public override bool Equals(object obj) { return Equals(obj as ConfigDefinition); }
         public override int GetHashCode() { return (Section ?? "").GetHashCode() * 31 + (Key ?? "").GetHashCode(); }
-        public override string ToString() { return Section + "." + Key; }
     }
 
     public abstract class ConfigEntryBase
@@ -215,8 +214,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; private set; }
         public bool SaveOnConfigSet { get; set; }
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; private set; }
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {

@@ -40,15 +40,8 @@ namespace Photon.Realtime
     public enum ClientState
     {
         PeerCreated,
-        Authenticating,
-        Authenticated,
-        JoinedLobby,
-        Joining,
-        Joined,
-        Leaving,
-        Disconnecting,
-        Disconnected,
-        ConnectedToMasterServer
+        Joined = 5,
+        Disconnected = 8
     }
 
     public class Player
@@ -132,11 +125,6 @@ namespace Photon.Pun
 
         /// <summary>The room's player with OwnerActorNr, or null once that player is gone.</summary>
         public Player Owner { get { return PhotonNetwork.Find(OwnerActorNr); } }
-
-        public bool IsMine
-        {
-            get { return PhotonNetwork.LocalPlayer != null && PhotonNetwork.LocalPlayer.ActorNumber == OwnerActorNr; }
-        }
     }
 
     public class MonoBehaviourPun : MonoBehaviour

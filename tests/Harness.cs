@@ -77,19 +77,22 @@ namespace PeakSkin.Tests
             Main.transform.LookAt(Main.transform.position + Local.transform.forward, Vector3.up);
         }
 
-        /// <summary>Queues a click on the button with this text and runs frames until it was drawn.</summary>
+        /// <summary>Clicks the button with this text, in the first of five frames that draws it, then runs a frame.</summary>
         public void Click(string text)
         {
-            EngineHost.Click(text);
-            EngineHost.RunFrame();
-            for (int i = 0; i < 5 && !EngineHost.Screen.Contains("[button] " + text); i++) EngineHost.RunFrame();
+            for (int i = 0; i < 5; i++)
+            {
+                EngineHost.Click(text);
+                EngineHost.RunFrame();
+                if (EngineHost.Screen.Contains("[button] " + text)) break;
+            }
             EngineHost.RunFrame();
         }
 
         public void Slide(string label, float value)
         {
             EngineHost.Slide(label, value);
-            EngineHost.RunFrames(3);
+            EngineHost.RunFrames(2);
         }
 
         public void Key(KeyCode k) { EngineHost.PressKey(k); EngineHost.RunFrame(); }
