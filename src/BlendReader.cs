@@ -973,38 +973,15 @@ namespace PeakSkin
             }
             else
             {
-                data = ReadUnder(baseDir, path);
+                // "//" starts a path relative to the .blend.
+                string file = ObjReader.ResolveFile(baseDir, path.StartsWith("//", StringComparison.Ordinal) ? path.Substring(2) : path);
+                data = null;
+                try { if (file != null) data = File.ReadAllBytes(file); } catch { }
                 if (data == null) { log("[blend] texture '" + label + "' is not packed and not found under the model folder"); return -1; }
             }
             byte[] conv = TexCodec.ToPngOrJpeg(data);
             if (conv == null) { log("[blend] texture '" + label + "' is not png/jpeg/tga/bmp, skipped"); return -1; }
             return m.AddTex(new RTex { Name = label, Data = conv });
-        }
-
-        // "//" starts a path relative to the .blend; an absolute or escaping path is tried by its
-        // file name in baseDir instead.
-        private static byte[] ReadUnder(string baseDir, string path)
-        {
-            if (string.IsNullOrEmpty(path)) return null;
-            string r = (path.StartsWith("//", StringComparison.Ordinal) ? path.Substring(2) : path)
-                .Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar);
-            var tries = new List<string>();
-            if (!Path.IsPathRooted(r)) tries.Add(Path.Combine(baseDir, r));
-            tries.Add(Path.Combine(baseDir, Path.GetFileName(r)));
-            try
-            {
-                // the trailing separator keeps a sibling such as "models2" from passing as inside "models"
-                string root = Path.GetFullPath(baseDir);
-                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)) root += Path.DirectorySeparatorChar;
-                StringComparison cmp = Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
-                foreach (string t in tries)
-                {
-                    string full = Path.GetFullPath(t);
-                    if (full.StartsWith(root, cmp) && File.Exists(full)) return File.ReadAllBytes(full);
-                }
-            }
-            catch (Exception) { }
-            return null;
         }
     }
 }

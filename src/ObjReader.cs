@@ -577,10 +577,10 @@ namespace PeakSkin
 
         // ---- path resolving ----
 
-        // relative to the .obj file, tolerating / and \ as separators, with a
-        // case-insensitive file name fallback (filenames in models are
-        // frequently mis-cased).
-        private static string ResolveFile(string baseDir, string rel)
+        // relative to the model file (also for the PMX and .blend readers),
+        // tolerating / and \ as separators, with a case-insensitive file name
+        // fallback (filenames in models are frequently mis-cased).
+        internal static string ResolveFile(string baseDir, string rel)
         {
             if (string.IsNullOrEmpty(rel)) return null;
             string r = rel.Trim().Trim('"');

@@ -267,7 +267,7 @@ namespace PeakSkin
 
         private static int LoadTex(RawModel model, string baseDir, string rel, Action<string> log)
         {
-            string path = ResolveUnder(baseDir, rel);
+            string path = ObjReader.ResolveFile(baseDir, rel);
             if (path == null) { log("[pmx] texture not found: " + rel); return -1; }
             byte[] data = null;
             try
@@ -281,33 +281,6 @@ namespace PeakSkin
             }
             if (data == null) return -1;
             return model.AddTex(new RTex { Name = Path.GetFileNameWithoutExtension(path), Data = data });
-        }
-
-        // rel under baseDir (the working directory when empty), with / or \ separators; a part
-        // that does not exist as written is matched case-insensitively. Null when nothing is found
-        // or the result lies outside baseDir (".." or a rooted path).
-        private static string ResolveUnder(string baseDir, string rel)
-        {
-            string root = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir).TrimEnd(Path.DirectorySeparatorChar);
-            string[] parts = rel.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length == 0) return null;
-            string cur = root;
-            for (int i = 0; i < parts.Length; i++)
-            {
-                bool last = i == parts.Length - 1;
-                string next = Path.Combine(cur, parts[i]);
-                if (last ? !File.Exists(next) : !Directory.Exists(next))
-                {
-                    next = null;
-                    if (!Directory.Exists(cur)) return null;
-                    foreach (string e in last ? Directory.GetFiles(cur) : Directory.GetDirectories(cur))
-                        if (string.Equals(Path.GetFileName(e), parts[i], StringComparison.OrdinalIgnoreCase)) { next = e; break; }
-                    if (next == null) return null;
-                }
-                cur = next;
-            }
-            string full = Path.GetFullPath(cur);
-            return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? full : null;
         }
 
         // Little-endian cursor over the file; running past the end throws with the section name.

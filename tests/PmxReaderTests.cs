@@ -109,7 +109,7 @@ namespace PeakSkin.Tests
             File.WriteAllBytes(Path.Combine(_dir, "out.png"), png);
             File.WriteAllBytes(Path.Combine(dir, "bad.png"), new byte[16]);
             var log = new List<string>();
-            RawModel m = PmxReader.Read(Pmx(false, 1, 1, 0, texes: new[] { "tex\\skin.png", "../out.png", "bad.png" },
+            RawModel m = PmxReader.Read(Pmx(false, 1, 1, 0, texes: new[] { "Tex\\skin.png", "../out.png", "bad.png" },
                 matTex: new[] { 0, 1, 2, 0 }), dir, log.Add);
             Assert.Equal(new[] { 0, -1, -1, 0 }, m.Mats.Select(x => x.Tex));
             Assert.Equal(png, m.Texes.Single().Data);
