@@ -1367,7 +1367,8 @@ namespace PeakSkin
                             downW = _armClampW * Mathf.Clamp01((cand.y + 0.55f) / 0.25f);
                         if (downW > 0.0005f)
                         {
-                            Vector3 side = ModelRoot.right * b.ArmsDownSide; side.y = 0f;
+                            // The character's own side: the root's turn without Align.
+                            Vector3 side = rot * Quaternion.Inverse(align) * Vector3.right * b.ArmsDownSide; side.y = 0f;
                             if (side.sqrMagnitude < 1e-6f) side = Vector3.right * b.ArmsDownSide;
                             side.Normalize();
                             Vector3 d = new Vector3(cand.x, 0f, cand.z);
@@ -1588,11 +1589,11 @@ namespace PeakSkin
                 }
                 if (low < float.MaxValue)
                 {
-                    // The bounds still include the shift applied earlier, so its weighted amount
-                    // is taken off to get the unshifted low. Low 0.10 with a shift of 0.05 at
-                    // weight 1 gives plain 0.05; a game low of 0 then wants -0.05 + 0.045 =
-                    // -0.005.
-                    float plain = low - _groundShift * _groundW;
+                    // The bounds were drawn where the root stood, shift and YOffset included, so
+                    // the low's height above the root is put on this frame's base. Low 0.10 with
+                    // the root at 0.05 and a base of 0 gives plain 0.05; a game low of 0 then wants
+                    // -0.05 + 0.045 = -0.005.
+                    float plain = low - ModelRoot.position.y + basePos.y;
                     float want = GameSignal.bounds.min.y - plain + GroundLift;
                     // Clamp, one stray bound or a scale frame must not snap the whole body.
                     want = Mathf.Clamp(want, -1.5f, 1.5f);

@@ -174,6 +174,54 @@ namespace PeakSkin.Tests
             Assert.Equal("lower_arm,hand,thumb,wrist,finger,lower_leg,foot,toe,toes,ankle", ModConfig.FirstPersonKeepBones);
         }
 
+        [Fact]
+        public void TheUpOffsetLiftsTheGroundedAvatar_SetInTheEditorOrAnnouncedByAPeer()
+        {
+            var g = new Game(("skin/a.glb", Game.Glb));
+            Transform root = Game.AvatarOf(g.Local).ModelRoot;
+            float y0 = root.position.y;
+            g.Key(KeyCode.K);
+            g.Click("打开模型编辑器");
+            g.Slide("上下", 0.3f);
+            EngineHost.RunFrames(60);
+            Assert.Equal(y0 + 0.3f, root.position.y, 3);
+
+            string id = ModelCatalog.IdOf(Plugin.CurrentModelPath);
+            Character up = Peer(2, id, "1.00,1.00,1.00,0,0,0,0.30,0.00,0.00");
+            Character flat = Peer(3, id, "1.00,1.00,1.00,0,0,0,0.00,0.00,0.00");
+            EngineHost.RunFrames(60);
+            Assert.Equal(0.3f, Game.AvatarOf(up).ModelRoot.position.y - Game.AvatarOf(flat).ModelRoot.position.y, 3);
+        }
+
+        [Fact]
+        public void WhileTheHipsFallTheSolesStayAtTheLiftAboveTheGameBody()
+        {
+            var g = new Game(("skin/a.glb", Game.Glb));
+            VrmAvatar av = Game.AvatarOf(g.Local);
+            for (int i = 0; i < 20; i++)
+            {
+                g.Local.refs.hip.position += Vector3.down * 0.1f;
+                EngineHost.RunFrame();
+            }
+            float low = av.OurRenderers.Min(r => r.bounds.min.y);
+            Assert.Equal(av.GameSignal.bounds.min.y + 0.045f, low, 3);
+        }
+
+        // The sample glb faces away unless turned by YawOffset = 180, which goes into Align.
+        [Fact]
+        public void WithTheGameArmsLevelTheHangLeansEachArmToItsOwnSide()
+        {
+            var g = new Game("[2.Transform]\nYawOffset = 180\n", ("skin/a.glb", Game.Glb));
+            EngineHost.RunFrames(60);
+            BoneBinding[] arms = Game.AvatarOf(g.Local).Bindings.Where(b => b.ArmsDown).ToArray();
+            Assert.Equal(2, arms.Length);
+            foreach (BoneBinding b in arms)
+            {
+                Vector3 elbow = g.Local.transform.InverseTransformPoint(b.OurChild.position);
+                Assert.True(elbow.x * b.ArmsDownSide > 0.3f, b.Our.name + " elbow at " + elbow);
+            }
+        }
+
         static Character Peer(int actor, string id, string tune)
         {
             var player = PhotonNetwork.AddPlayer(actor);
