@@ -595,11 +595,9 @@ namespace PeakSkin
             {
                 Obj o = g.Order[i];
                 if (o.Type != "Pose") continue;
-                Node pn = o.N.Kid("PoseNode");
-                if (pn == null) continue;
-                for (int k = 0; k < pn.Kids.Count; k++)
+                for (int k = 0; k < o.N.Kids.Count; k++)
                 {
-                    Node one = pn.Kids[k];
+                    Node one = o.N.Kids[k];
                     if (one.Name != "PoseNode") continue;
                     long nodeId = one.Kid("Node") == null ? -1 : one.Kid("Node").Lng(0, -1);
                     double[] bind = one.Kid("Matrix") == null ? null
@@ -717,13 +715,17 @@ namespace PeakSkin
                     Obj geo;
                     if (!g.ById.TryGetValue(geoms[gi], out geo)) continue;
                     var clusters = ClustersFor(g, geo.Id, nodeOf, out clusterCount, bonesUsed);
-                    double[] bake = worldOf[o.Id];
+                    // an unskinned mesh stays in its node's own space; a skinned
+                    // one goes into the model's by its own bind-time matrix
+                    double[] bake = Ident();
                     if (clusters.Count > 0)
                     {
-                        double[] assoc = null;
-                        for (int q = 0; q < clusters.Count && assoc == null; q++)
-                            assoc = clusters[q].Associate;
-                        if (assoc != null) bake = Mul(assoc, fix);
+                        double[] bind;
+                        if (!g.BindPose.TryGetValue(o.Id, out bind))
+                            for (int q = 0; q < clusters.Count && bind == null; q++)
+                                bind = clusters[q].Transform != null && clusters[q].TransformLink != null
+                                    ? Mul(clusters[q].Transform, clusters[q].TransformLink) : clusters[q].Associate;
+                        bake = bind != null ? Mul(bind, fix) : worldOf[o.Id];
                     }
                     var binds = BindMatrices(clusters, worldOf, fix);
 
@@ -739,25 +741,34 @@ namespace PeakSkin
                     if (m.Nodes[ownerNode].Mesh < 0)
                     {
                         m.Nodes[ownerNode].Mesh = meshIndex;
-                        m.Nodes[ownerNode].Pos = Vector3.zero;
-                        m.Nodes[ownerNode].Rot = Quaternion.identity;
-                        m.Nodes[ownerNode].Scale = Vector3.one;
+                        if (clusters.Count > 0)
+                        {
+                            // skinned: the vertices are in the model's space, so the node goes to the root
+                            int parent = m.Nodes[ownerNode].Parent;
+                            if (parent >= 0) { m.Nodes[parent].Children.Remove(ownerNode); m.Nodes[ownerNode].Parent = -1; m.Roots.Add(ownerNode); }
+                            m.Nodes[ownerNode].Pos = Vector3.zero;
+                            m.Nodes[ownerNode].Rot = Quaternion.identity;
+                            m.Nodes[ownerNode].Scale = Vector3.one;
+                        }
                     }
                     else
                     {
                         int child = m.AddNode(o.Name + "_" + geo.Name, ownerNode);
                         m.Nodes[child].Mesh = meshIndex;
-                        // identity transform: the geometry is already baked
-                        // into its owner's space
+                        // identity transform: the geometry is already in its
+                        // owner's space (a skinned owner sits at the root)
                     }
                 }
             }
 
             float minY = float.MaxValue, maxY = float.MinValue;
             int verts = 0, tri = 0;
-            for (int mi = 0; mi < m.Meshes.Count; mi++)
+            for (int ni = 0; ni < m.Nodes.Count; ni++)
             {
-                RMesh mesh = m.Meshes[mi];
+                if (m.Nodes[ni].Mesh < 0) continue;
+                // measured where its node puts the geometry
+                Matrix4x4 place = m.WorldMatrix(ni);
+                RMesh mesh = m.Meshes[m.Nodes[ni].Mesh];
                 for (int pi = 0; pi < mesh.Prims.Count; pi++)
                 {
                     RPrim prim = mesh.Prims[pi];
@@ -766,8 +777,9 @@ namespace PeakSkin
                     if (prim.Tri != null) tri += prim.Tri.Length / 3;
                     for (int k = 0; k < prim.Pos.Length; k++)
                     {
-                        if (prim.Pos[k].y < minY) minY = prim.Pos[k].y;
-                        if (prim.Pos[k].y > maxY) maxY = prim.Pos[k].y;
+                        float y = place.MultiplyPoint3x4(prim.Pos[k]).y;
+                        if (y < minY) minY = y;
+                        if (y > maxY) maxY = y;
                     }
                 }
             }

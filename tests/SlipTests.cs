@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PeakSkin.Tests
 {
-    // The five slips of issue #8, each through the readers, GlbWriter, Glb and VrmFactory as the loader joins them.
+    // The five slips of issue #8 and the mesh placement of #13, each through the readers, GlbWriter, Glb and VrmFactory as the loader joins them.
     public class SlipTests
     {
         // One triangle facing +Z (counter-clockwise, as OBJ and FBX have it), V rising with the height.
@@ -49,7 +49,8 @@ namespace PeakSkin.Tests
 
         // Null "P" turned by Lcl Rotation (90, 90, 0) with child "C" at (1, 2, 3); mesh "M" holding
         // the triangle of Obj, with materials A and B, all its polygons on the second (AllSame, one entry 1).
-        static byte[] Fbx()
+        // More records go to Objects, or to Connections when named "C".
+        static byte[] Fbx(params N[] more)
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
@@ -61,11 +62,16 @@ namespace PeakSkin.Tests
                     new N("ReferenceInformationType", new object[] { "Direct" }), new N("UV", new object[] { new double[] { 0, 0.25, 1, 0.25, 0, 0.75 } })),
                 new N("LayerElementMaterial", new object[0], new N("MappingInformationType", new object[] { "AllSame" }),
                     new N("ReferenceInformationType", new object[] { "IndexToDirect" }), new N("Materials", new object[] { new[] { 1 } })));
-            Put(w, new N("Objects", new object[0],
+            var objs = new List<N>
+            {
                 Obj3("Model", 1, "P", "Null", new N("Properties70", new object[0], Prop("Lcl Rotation", 90, 90, 0))),
                 Obj3("Model", 2, "C", "Null", new N("Properties70", new object[0], Prop("Lcl Translation", 1, 2, 3))),
-                Obj3("Model", 3, "M", "Mesh"), geo, Obj3("Material", 5, "A", ""), Obj3("Material", 6, "B", "")));
-            Put(w, new N("Connections", new object[0], C(2, 1), C(4, 3), C(5, 3), C(6, 3)));
+                Obj3("Model", 3, "M", "Mesh"), geo, Obj3("Material", 5, "A", ""), Obj3("Material", 6, "B", "")
+            };
+            var cons = new List<N> { C(2, 1), C(4, 3), C(5, 3), C(6, 3) };
+            foreach (N n in more) (n.Name == "C" ? cons : objs).Add(n);
+            Put(w, new N("Objects", new object[0], objs.ToArray()));
+            Put(w, new N("Connections", new object[0], cons.ToArray()));
             w.Write(new byte[13]);
             return ms.ToArray();
         }
@@ -109,6 +115,39 @@ namespace PeakSkin.Tests
             VrmModel v = Build(FbxReader.Read(Fbx(), null, null));
             // (1, 2, 3) about X by 90 is (1, -3, 2), then about Y by 90 (2, -3, -1); Z mirrored for Unity.
             Near(new Vector3(2, -3, 1), v.Nodes[v.IndexOf("C")].position);
+        }
+
+        [Fact]
+        public void FbxMeshUnderATurnedParent_LandsWhereItsNodePutsIt()
+        {
+            VrmModel v = Build(FbxReader.Read(Fbx(C(3, 2)), null, null));
+            MeshRenderer r = v.Root.GetComponentsInChildren<MeshRenderer>(true)[0];
+            Assert.Same(v.Nodes[v.IndexOf("C")], r.transform.parent);
+            // As in FbxEuler: (1, 2, 3) + (0, 0, 0), (1, 0, 0), (0, 1, 0) go to (2, -3, 1), (2, -3, 2), (3, -3, 1).
+            Near(new Vector3(2, -3, 1), r.bounds.min);
+            Near(new Vector3(3, -3, 2), r.bounds.max);
+        }
+
+        // M skinned to bone B, under null N that moves it by (0, 2, 0), turns it 90 about Z and scales it 2, as its
+        // bind pose says; the cluster's associate model (the armature) stays at the origin.
+        [Fact]
+        public void FbxSkinnedMeshUnderAMovedNull_LandsByItsBindPose()
+        {
+            VrmModel v = Build(FbxReader.Read(Fbx(
+                Obj3("Model", 7, "N", "Null", new N("Properties70", new object[0], Prop("Lcl Translation", 0, 2, 0),
+                    Prop("Lcl Rotation", 0, 0, 90), Prop("Lcl Scaling", 2, 2, 2))),
+                Obj3("Model", 8, "B", "LimbNode"), Obj3("Deformer", 9, "S", "Skin"),
+                Obj3("Deformer", 10, "K", "Cluster", new N("Indexes", new object[] { new[] { 0, 1, 2 } }),
+                    new N("Weights", new object[] { new double[] { 1, 1, 1 } }),
+                    new N("TransformAssociateModel", new object[] { new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } })),
+                new N("Pose", new object[] { 11L, "BP", "BindPose" }, new N("PoseNode", new object[0], new N("Node", new object[] { 3L }),
+                    new N("Matrix", new object[] { new double[] { 0, 2, 0, 0, -2, 0, 0, 0, 0, 0, 2, 0, 0, 2, 0, 1 } }))),
+                C(3, 7), C(9, 4), C(10, 9), C(8, 10)), null, null));
+            // (0, 0, 0), (1, 0, 0), (0, 1, 0) land at (0, 2, 0), (0, 4, 0), (-2, 2, 0), skinned and measured alike.
+            Near(new Vector3(-2, 2, 0), v.Smrs[0].bounds.min);
+            Near(new Vector3(0, 4, 0), v.Smrs[0].bounds.max);
+            Assert.Equal(2f, v.MinY, 4);
+            Assert.Equal(4f, v.MaxY, 4);
         }
 
         [Theory]
