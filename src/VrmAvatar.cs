@@ -1367,7 +1367,8 @@ namespace PeakSkin
                             downW = _armClampW * Mathf.Clamp01((cand.y + 0.55f) / 0.25f);
                         if (downW > 0.0005f)
                         {
-                            // The character's own side: the root's turn without Align.
+                            // The character's own side: the root's turn without Align. Align and the
+                            // body yaw both turn about Y, so taking Align off on the right removes it.
                             Vector3 side = rot * Quaternion.Inverse(align) * Vector3.right * b.ArmsDownSide; side.y = 0f;
                             if (side.sqrMagnitude < 1e-6f) side = Vector3.right * b.ArmsDownSide;
                             side.Normalize();
