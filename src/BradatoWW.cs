@@ -330,7 +330,8 @@ namespace PeakSkin
             var me = new Mesh();
             me.name = name;
             // Vertices are assigned before triangles, because Unity checks triangle indices
-            // against the current vertex count.
+            // against the current vertex count; past 65535 vertices they need 32-bit indices.
+            if (vc > 65535) me.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             me.vertices = verts;
             if (normals != null) me.normals = normals;
             if (uvs != null) me.uv = uvs;

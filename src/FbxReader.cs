@@ -519,12 +519,13 @@ namespace PeakSkin
 
         private static Quaternion Flip(Quaternion q) { return new Quaternion(-q.x, -q.y, q.z, q.w); }
 
+        // row-vector array -> Unity's column-vector matrix (the transpose)
         private static Matrix4x4 ToM4(double[] m)
         {
             Matrix4x4 o = new Matrix4x4();
             for (int r = 0; r < 4; r++)
                 for (int c = 0; c < 4; c++)
-                    o[r, c] = (float)m[r * 4 + c];
+                    o[c, r] = (float)m[r * 4 + c];
             return o;
         }
 
@@ -802,7 +803,6 @@ namespace PeakSkin
             else log("[fbx] WARNING: flat vertex cloud (height " + height.ToString("F4", CultureInfo.InvariantCulture) + "), keeping the units as they are");
             if (scale != 1f)
             {
-                float inv = 1f / scale, invInv = inv * inv;
                 for (int mi = 0; mi < m.Meshes.Count; mi++) for (int pi = 0; pi < m.Meshes[mi].Prims.Count; pi++)
                 {
                     RPrim prim = m.Meshes[mi].Prims[pi];
@@ -811,7 +811,8 @@ namespace PeakSkin
                     if (prim.Ibm != null) for (int k = 0; k < prim.Ibm.Length; k++)
                     {
                         Matrix4x4 im = prim.Ibm[k];
-                        for (int r = 0; r < 3; r++) { for (int c = 0; c < 3; c++) im[r, c] = im[r, c] * invInv; im[r, 3] = im[r, 3] * inv; }
+                        // the rotation stays; the translation scales with the positions
+                        for (int r = 0; r < 3; r++) im[r, 3] = im[r, 3] * scale;
                         prim.Ibm[k] = im;
                     }
                 }
@@ -1200,8 +1201,9 @@ namespace PeakSkin
         }
 
         // Inverse bind matrix per bone from the cluster's Transform and
-        // TransformLink, falling back to the inverse of the bone's world
-        // matrix, then flipped to the Z-negated frame.
+        // TransformLink (in the file's frame, so the up-axis fix is undone
+        // first), falling back to the inverse of the bone's world matrix
+        // (which holds the fix), then flipped to the Z-negated frame.
         private static Dictionary<long, Matrix4x4> BindMatrices(List<Cluster> clusters,
             Dictionary<long, double[]> nWorld, double[] up)
         {
@@ -1218,6 +1220,7 @@ namespace PeakSkin
                     world = Inv(c.TransformLink);
                 else if (c.Transform != null)
                     world = Inv(c.Transform);
+                if (world != null) world = Mul(Inv(up), world);
                 else
                 {
                     double[] wmat;

@@ -209,8 +209,10 @@ namespace PeakSkin
                 if (nd.Mesh >= 0 && nd.Mesh < meshJson.Count)
                 {
                     sb.Append(",\"mesh\":").Append(nd.Mesh);
-                    // Every mesh node gets skin 0 whenever any primitive is skinned.
-                    if (hasSkin) sb.Append(",\"skin\":0");
+                    // A mesh node gets skin 0 when the skin is written and its own primitives are
+                    // skinned.
+                    if (hasSkin && joints.Count > 0 && m.Meshes[nd.Mesh].Prims.Exists(p => p != null && p.Weights != null && p.Joints != null && p.Joints.Length > 0))
+                        sb.Append(",\"skin\":0");
                 }
                 sb.Append("}");
                 nodeJson.Add(sb.ToString());

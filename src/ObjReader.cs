@@ -114,7 +114,8 @@ namespace PeakSkin
                 log("[obj] not a text OBJ: " + nuls + " NUL bytes in the first " + probe + " bytes");
                 return null;
             }
-            string text = Encoding.UTF8.GetString(objBytes);
+            // A UTF-8 byte-order mark is not part of the first statement.
+            string text = Encoding.UTF8.GetString(objBytes).TrimStart('\uFEFF');
             var model = new RawModel { Format = "obj" };
             var pos = new List<Vector3>(4096);
             var uvs = new List<Vector2>(4096);
@@ -509,7 +510,7 @@ namespace PeakSkin
                 }
                 else if (c0 == 'd' && IsKw(text, i, le, "d"))
                 {
-                    int q = i + 1;
+                    int q = SkipSpace(text, i + 1, le);
                     if (IsKw(text, q, le, "-halo")) q += 5;
                     float d;
                     if (Num(text, ref q, le, out d)) cur.Alpha = d < 0 ? 0 : (d > 1 ? 1 : d);
