@@ -234,7 +234,7 @@ namespace PeakSkin
                 Character c = chars[i];
                 if (c == null) continue;
                 bool local = IsLocal(c);
-                if (!local && !ModConfig.ReplaceOthers && !ModConfig.ShowOtherModels) continue;
+                if (!local && !ModConfig.ReplaceOthers && !ModConfig.ShowOtherModels) { DropAvatar(c); continue; }
 
                 // Settle what this character should wear BEFORE creating anything: an unresolvable id
                 // (not installed, failed to load) keeps vanilla without building an avatar first.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using Photon.Pun;
@@ -160,9 +161,9 @@ namespace PeakSkin
             var p = s.Split(',');
             if (p.Length != 3) return fallback;
             float x, y, z;
-            if (!float.TryParse(p[0].Trim(), out x)) return fallback;
-            if (!float.TryParse(p[1].Trim(), out y)) return fallback;
-            if (!float.TryParse(p[2].Trim(), out z)) return fallback;
+            if (!float.TryParse(p[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out x)) return fallback;
+            if (!float.TryParse(p[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out y)) return fallback;
+            if (!float.TryParse(p[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out z)) return fallback;
             return new Vector3(x, y, z);
         }
 

@@ -883,6 +883,7 @@ namespace PeakSkin
             {
                 _reachHold = 0f;
                 _reachSamples = 0;
+                _reachNextSample = 0f;
                 return;
             }
             // A null chain stops sampling but still lets the reach time pass unlogged.
@@ -1467,7 +1468,7 @@ namespace PeakSkin
                         {
                             // Alternative placements of the alignment, selectable in the config.
                             Quaternion CA = Align;
-                            Quaternion g = gRef * (b.Game.rotation * b.K);
+                            Quaternion g = gRef * (t * b.K);
                             b.Our.rotation = (mode == "right") ? (g * b.W0 * CA) : (CA * g * Quaternion.Inverse(CA) * b.W0);
                         }
                         else 
@@ -1763,23 +1764,31 @@ namespace PeakSkin
                 if (kept == 0) return null;
 
                 int[] tri = src.triangles;
-                System.Collections.Generic.List<int> keepTri = new System.Collections.Generic.List<int>(tri.Length);
-                for (int t = 0; t + 2 < tri.Length; t += 3)
+                // Each submesh (one per material) is cut on its own.
+                var keepSub = new System.Collections.Generic.List<int>[src.subMeshCount];
+                int keptTri = 0;
+                for (int s = 0; s < keepSub.Length; s++)
                 {
-                    int a = tri[t], b = tri[t + 1], c = tri[t + 2];
-                    // A triangle is kept only when all three of its corners are kept.
-                    if (keep[a] && keep[b] && keep[c]) { keepTri.Add(a); keepTri.Add(b); keepTri.Add(c); }
+                    int[] st = src.GetTriangles(s);
+                    System.Collections.Generic.List<int> keepTri = keepSub[s] = new System.Collections.Generic.List<int>(st.Length);
+                    for (int t = 0; t + 2 < st.Length; t += 3)
+                    {
+                        int a = st[t], b = st[t + 1], c = st[t + 2];
+                        // A triangle is kept only when all three of its corners are kept.
+                        if (keep[a] && keep[b] && keep[c]) { keepTri.Add(a); keepTri.Add(b); keepTri.Add(c); }
+                    }
+                    keptTri += keepTri.Count / 3;
                 }
-                if (keepTri.Count == 0) return null;
+                if (keptTri == 0) return null;
 
                 // Instantiate makes a separate mesh, so the shared source stays whole for the
                 // other cameras; OnDestroy frees the copy.
                 Mesh fp = UnityEngine.Object.Instantiate(src);
                 fp.name = src.name + "_fp";
-                fp.SetTriangles(keepTri, 0);
+                for (int s = 0; s < keepSub.Length; s++) fp.SetTriangles(keepSub[s], s);
                 fp.bounds = src.bounds;   // keep culling bounds sane after the cut
                 _fpMesh[i] = fp;
-                Plugin.Log("[fp] " + rname + ": kept " + (keepTri.Count / 3) + "/" + (tri.Length / 3)
+                Plugin.Log("[fp] " + rname + ": kept " + keptTri + "/" + (tri.Length / 3)
                     + " tris, " + kept + "/" + bw.Length + " verts on hand/foot bones"
                     + ", " + dist + " dropped by the " + radius.ToString("F2") + " m radius");
                 return fp;
