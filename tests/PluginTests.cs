@@ -222,6 +222,20 @@ namespace PeakSkin.Tests
             }
         }
 
+        // The right retarget takes the game bone's turn once: turning the character turns each bone with it.
+        [Fact]
+        public void WithTheRightRetargetTheBonesTurnWithTheCharacter()
+        {
+            var g = new Game("[3.Render]\nRetarget = right\n", ("skin/a.glb", Game.Glb));
+            BoneBinding[] right = Game.AvatarOf(g.Local).Bindings.Where(b => !b.NoAim && !b.Aim && !b.IsHead && !b.Local).ToArray();
+            Assert.NotEmpty(right);
+            Quaternion[] before = right.Select(b => Quaternion.Inverse(g.Local.transform.rotation) * b.Our.rotation).ToArray();
+            g.Local.transform.rotation = Quaternion.Euler(0, 90, 0);
+            EngineHost.RunFrames(60);
+            for (int i = 0; i < right.Length; i++)
+                Assert.True(Quaternion.Angle(before[i], Quaternion.Inverse(g.Local.transform.rotation) * right[i].Our.rotation) < 1f, right[i].Our.name);
+        }
+
         static Character Peer(int actor, string id, string tune)
         {
             var player = PhotonNetwork.AddPlayer(actor);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -8,7 +9,7 @@ using Xunit;
 
 namespace PeakSkin.Tests
 {
-    // The five slips of issue #8 and the mesh placement of #13, each through the readers, GlbWriter, Glb and VrmFactory as the loader joins them.
+    // The five slips of issue #8, the mesh placement of #13 and the finds of #17, each through the readers, GlbWriter, Glb and VrmFactory as the loader joins them.
     public class SlipTests
     {
         // One triangle facing +Z (counter-clockwise, as OBJ and FBX have it), V rising with the height.
@@ -185,6 +186,47 @@ namespace PeakSkin.Tests
             // Unity's front is clockwise: its normal is cross(b - a, c - a).
             for (int i = 0; i < t.Length; i += 3)
                 Assert.True(Vector3.Dot(Vector3.Cross(p[t[i + 1]] - p[t[i]], p[t[i + 2]] - p[t[i]]), nr[t[i]]) > 0, "triangle " + i / 3);
+        }
+
+        [Fact]
+        public void ObjWithAByteOrderMark_KeepsItsFirstStatement()
+        {
+            byte[] obj = Encoding.UTF8.GetPreamble().Concat(Encoding.ASCII.GetBytes(Obj)).ToArray();
+            Assert.Equal(3, MeshOf(Build(ObjReader.Read(obj, null, null))).vertexCount);
+        }
+
+        [Fact]
+        public void MeshPast65535Vertices_KeepsThemAll()
+        {
+            var m = new RawModel();
+            var mesh = new RMesh();
+            mesh.Prims.Add(new RPrim { Pos = Enumerable.Range(0, 65538).Select(i => new Vector3(i % 7, i / 7 * 1e-4f, 0)).ToArray() });
+            m.Nodes[m.AddNode("m", -1)].Mesh = m.AddMesh(mesh);
+            Mesh me = MeshOf(Build(m));
+            Assert.Equal(65538, me.vertexCount);
+            Assert.Equal(65538, me.triangles.Length);
+        }
+
+        // Bone "b" skins mesh "s"; mesh "h" hangs unskinned under the bone. A mesh whose joints are all out of range
+        // writes no skin.
+        [Fact]
+        public void OnlySkinnedMeshNodesGetTheSkin()
+        {
+            var m = new RawModel();
+            int b = m.AddNode("b", -1);
+            var w = new BoneWeight { weight0 = 1 };
+            var skinned = new RMesh();
+            skinned.Prims.Add(new RPrim { Pos = new[] { Vector3.zero, Vector3.right, Vector3.up }, Weights = new[] { w, w, w }, Joints = new[] { b } });
+            var hat = new RMesh();
+            hat.Prims.Add(new RPrim { Pos = new[] { Vector3.zero, Vector3.right, Vector3.up } });
+            m.Nodes[m.AddNode("s", -1)].Mesh = m.AddMesh(skinned);
+            m.Nodes[m.AddNode("h", b)].Mesh = m.AddMesh(hat);
+            VrmModel v = Build(m);
+            Assert.Equal("s", Assert.Single(v.Smrs).name);
+            Assert.Equal("h", Assert.Single(v.Root.GetComponentsInChildren<MeshRenderer>(true)).name);
+
+            skinned.Prims[0].Joints = new[] { 99 };
+            Assert.DoesNotContain("\"skin\"", Encoding.Latin1.GetString(GlbWriter.Write(m, null)));
         }
     }
 }
