@@ -9,8 +9,8 @@ using Xunit;
 
 namespace PeakSkin.Tests
 {
-    // The five slips of issue #8, the mesh placement of #13 and the finds of #17, each through the readers, GlbWriter, Glb and VrmFactory as the loader joins them.
-    public class SlipTests
+    // Through the readers, GlbWriter, Glb and VrmFactory as the loader joins them.
+    public class ModelPipelineTests
     {
         // One triangle facing +Z (counter-clockwise, as OBJ and FBX have it), V rising with the height.
         const string Obj = "v 0 0 0\nv 1 0 0\nv 0 1 0\nvt 0 0.25\nvt 1 0.25\nvt 0 0.75\nvn 0 0 1\nf 1/1/1 2/2/1 3/3/1\n";
