@@ -127,7 +127,7 @@ namespace PeakSkin
             ShotDir = "";
             if (ModConfig.DumpShaders) DumpShaders();
             try { _shader = VrmFactory.PickShader(ModConfig.ShaderName,
-                null, (Action<string>)Log); }
+                null, Log); }
             catch { }
             ReloadModelList();
             if (ModConfig.Vanilla)
@@ -178,21 +178,21 @@ namespace PeakSkin
             {
                 // Loading has two stages: ModelLoader turns any supported format into GLB data,
                 // and Glb then parses that.
-                LoadedModel prep = ModelLoader.Load(path, (Action<string>)Log);
+                LoadedModel prep = ModelLoader.Load(path, Log);
                 if (prep == null || prep.Glb == null)
                 {
                     Err("unsupported or broken model: " + path);
                     return null;
                 }
-                Glb glb = Glb.Load(prep.Glb, (Action<string>)Log);
+                Glb glb = Glb.Load(prep.Glb, Log);
                 Log("glb: nodes=" + glb.Root["nodes"].Count
                     + " meshes=" + glb.Root["meshes"].Count
                     + " skins=" + glb.Root["skins"].Count
                     + " materials=" + glb.Root["materials"].Count);
                 // The shader is retried here in case picking it during Awake failed.
                 if (_shader == null)
-                    _shader = VrmFactory.PickShader(ModConfig.ShaderName, null, (Action<string>)Log);
-                VrmModel model = VrmFactory.Build(glb, _shader, ModConfig.FlipV, (Action<string>)Log);
+                    _shader = VrmFactory.PickShader(ModConfig.ShaderName, null, Log);
+                VrmModel model = VrmFactory.Build(glb, _shader, ModConfig.FlipV, Log);
                 if (model == null || model.Smrs.Count == 0)
                 {
                     Err("built with 0 skinned renderers: " + path);
@@ -240,7 +240,6 @@ namespace PeakSkin
             Log("[model] switched to " + Path.GetFileName(path));
             try
             {
-                ModelCatalog.IdOf(path);
                 // This publishes the catalog id so other players see the choice. A network failure
                 // is only logged and does not undo the local switch.
                 NetSync.Publish(ModelCatalog.IdOf(path));

@@ -115,8 +115,7 @@ namespace PeakSkin
 
         public Matrix4x4 WorldInverse(int node)
         {
-            Matrix4x4 w = WorldMatrix(node);
-            return Inv(w);
+            return Inv(WorldMatrix(node));
         }
     }
 
