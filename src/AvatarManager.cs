@@ -308,8 +308,8 @@ namespace PeakSkin
 
             // Game bones by name, preferring the skinned mesh's own bones.
             var gameBones = new Dictionary<string, Transform>(128);
-            var mm = mainR.bones;
-            for (int i = 0; i < mm.Length; i++) AddBone(gameBones, mm[i]);
+            var mainBones = mainR.bones;
+            for (int i = 0; i < mainBones.Length; i++) AddBone(gameBones, mainBones[i]);
             var allT = c.GetComponentsInChildren<Transform>(true);
             for (int i = 0; i < allT.Length; i++) AddBone(gameBones, allT[i]);
 
@@ -327,14 +327,14 @@ namespace PeakSkin
             // Particle, line and trail renderers of the imported model are left out.
             var allOurRenderers = go.GetComponentsInChildren<Renderer>(true);
             var keptOurRenderers = new List<Renderer>(allOurRenderers.Length);
-            for (int _i = 0; _i < allOurRenderers.Length; _i++)
+            for (int i = 0; i < allOurRenderers.Length; i++)
             {
-                var _r = allOurRenderers[_i];
-                if (_r == null) continue;
+                var r = allOurRenderers[i];
+                if (r == null) continue;
                 // These renderers are left out of the returned list, so they get no shadow
                 // handling and no shadow twin.
-                if (_r is ParticleSystemRenderer || _r is LineRenderer || _r is TrailRenderer) continue;
-                keptOurRenderers.Add(_r);
+                if (r is ParticleSystemRenderer || r is LineRenderer || r is TrailRenderer) continue;
+                keptOurRenderers.Add(r);
             }
             allOurRenderers = keptOurRenderers.ToArray();
             var ourBoneByName = new Dictionary<string, Transform>(128);
@@ -374,15 +374,15 @@ namespace PeakSkin
                 if (bindposes != null)
                 {
                     // Min guards against a mesh whose bind-pose count differs from its bone count.
-                    int n = Mathf.Min(bindposes.Length, mm.Length);
+                    int n = Mathf.Min(bindposes.Length, mainBones.Length);
                     for (int i = 0; i < n; i++)
                     {
-                        var tt = mm[i];
+                        var tt = mainBones[i];
                         if (tt == null) continue;
                         // A name can occur twice: the first binding wins in both maps.
-                        string binding = Norm(tt.name);
-                        if (!gameRestWorld.ContainsKey(binding)) gameRestWorld[binding] = Glb.ExtractRotation(bindposes[i]) * gOff;
-                        if (!gameBp.ContainsKey(binding)) gameBp[binding] = Glb.ExtractRotation(bindposes[i]);
+                        string key = Norm(tt.name);
+                        if (!gameRestWorld.ContainsKey(key)) gameRestWorld[key] = Glb.ExtractRotation(bindposes[i]) * gOff;
+                        if (!gameBp.ContainsKey(key)) gameBp[key] = Glb.ExtractRotation(bindposes[i]);
                     }
                 }
             }
@@ -393,10 +393,10 @@ namespace PeakSkin
                 var bindposes = mainR.sharedMesh.bindposes;
                 if (bindposes != null)
                 {
-                    int n = Mathf.Min(bindposes.Length, mm.Length);
+                    int n = Mathf.Min(bindposes.Length, mainBones.Length);
                     for (int i = 0; i < n; i++)
                     {
-                        var gb = mm[i];
+                        var gb = mainBones[i];
                         if (gb == null) continue;
                         string gBoneName = Norm(gb.name);
                         // Names are already normalized, so compare against lower-case
@@ -432,19 +432,19 @@ namespace PeakSkin
                 // The game bone's bind rotation relative to its parent's bind rotation.
                 Quaternion lhSeed = Quaternion.identity;
                 bool lhSeeded = false;
-                if (gameBp.TryGetValue(Norm(gName), out var gCur0))
+                if (gameBp.TryGetValue(Norm(gName), out var ownBp))
                 {
                     Transform pt = gt.parent;
-                    if (pt != null && gameBp.TryGetValue(Norm(pt.name), out var tC))
+                    if (pt != null && gameBp.TryGetValue(Norm(pt.name), out var parentBp))
                     {
                         // Bind poses are inverse world matrices, so inverse(parent world) × own
                         // world equals the bone's local bind rotation.
-                        lhSeed = tC * Quaternion.Inverse(gCur0);
+                        lhSeed = parentBp * Quaternion.Inverse(ownBp);
                         lhSeeded = true;
                     }
                 }
-                bool coSourced = Norm(gName) == "head" || Norm(vName) == "head";
-                if (coSourced && !lhSeeded)
+                bool isHead = Norm(gName) == "head" || Norm(vName) == "head";
+                if (isHead && !lhSeeded)
                     Plugin.Log("[head] no bind partner for " + gName + " -> the head stays on aim");
 
                 bindings.Add(new BoneBinding
@@ -456,8 +456,8 @@ namespace PeakSkin
                     LO = vt.localRotation,
                     GRest = gt.rotation,
                     GPRest = gt.parent != null ? gt.parent.rotation : gt.rotation,
-                    IsHead = coSourced,
-                    Local = !coSourced && lhSeeded && ModConfig.Retarget == "local"
+                    IsHead = isHead,
+                    Local = !isHead && lhSeeded && ModConfig.Retarget == "local"
                 });
                 // Sample log for pairs 2, 6 and 8 only.
                 if (i == 2 || i == 6 || i == 8) Plugin.Log("[rb] " + gName + " bp=" + (gameBp.TryGetValue(Norm(gName), out var bpq) ? VrmAvatar.Q(bpq) : "?")
@@ -518,8 +518,7 @@ namespace PeakSkin
             // Scale ourselves to the body we replace, so every model comes out at the game body's height.
             //   game body height : mainR.bounds.size.y
             //   our body height  : model.Height
-            var mb = mainR.bounds;
-            float gameH = mb.size.y;
+            float gameH = mainR.bounds.size.y;
             float ourH = model.Height;
             // Worked numbers: gameH 1.6, ourH 1.8 gives autoFit 0.889; with Scale 1.2, finalScale
             // is 1.067. Either height at or below 0.2 disables the fit (factor 1).
@@ -527,22 +526,22 @@ namespace PeakSkin
             float finalScale = ModConfig.Scale * autoFit;
 
             // The vanilla renderers our avatar hides.
-            var ourRendsBig = new List<Renderer>(32);
+            var toHide = new List<Renderer>(32);
             // AddR skips renderers already listed, so overlapping lists such as AllRenderers add
             // each renderer once.
-            AddR(ourRendsBig, custRefs.mainRenderer); AddR(ourRendsBig, custRefs.mainRendererShadow);
-            AddR(ourRendsBig, custRefs.mouthRenderer); AddR(ourRendsBig, custRefs.accessoryRenderer);
-            AddR(ourRendsBig, custRefs.shorts); AddR(ourRendsBig, custRefs.skirt);
-            AddR(ourRendsBig, custRefs.skirtShadow); AddR(ourRendsBig, custRefs.shortsShadow);
-            AddR(ourRendsBig, custRefs.sashRenderer); AddR(ourRendsBig, custRefs.medalRenderer);
-            AddR(ourRendsBig, custRefs.blindRenderer); AddR(ourRendsBig, custRefs.chickenRenderer); AddR(ourRendsBig, custRefs.headShadow);
-            AddR(ourRendsBig, custRefs.skeletonRenderer);
-            AddRs(ourRendsBig, custRefs.PlayerRenderers);
-            AddRs(ourRendsBig, custRefs.EyeRenderers);
-            AddRs(ourRendsBig, custRefs.playerHats);
-            AddRs(ourRendsBig, custRefs.stoneRenderers);
-            AddRs(ourRendsBig, custRefs.AllRenderers);
-            if (custRefs.thirdEye != null) AddRs(ourRendsBig, custRefs.thirdEye.GetComponentsInChildren<Renderer>(true));
+            AddR(toHide, custRefs.mainRenderer); AddR(toHide, custRefs.mainRendererShadow);
+            AddR(toHide, custRefs.mouthRenderer); AddR(toHide, custRefs.accessoryRenderer);
+            AddR(toHide, custRefs.shorts); AddR(toHide, custRefs.skirt);
+            AddR(toHide, custRefs.skirtShadow); AddR(toHide, custRefs.shortsShadow);
+            AddR(toHide, custRefs.sashRenderer); AddR(toHide, custRefs.medalRenderer);
+            AddR(toHide, custRefs.blindRenderer); AddR(toHide, custRefs.chickenRenderer); AddR(toHide, custRefs.headShadow);
+            AddR(toHide, custRefs.skeletonRenderer);
+            AddRs(toHide, custRefs.PlayerRenderers);
+            AddRs(toHide, custRefs.EyeRenderers);
+            AddRs(toHide, custRefs.playerHats);
+            AddRs(toHide, custRefs.stoneRenderers);
+            AddRs(toHide, custRefs.AllRenderers);
+            if (custRefs.thirdEye != null) AddRs(toHide, custRefs.thirdEye.GetComponentsInChildren<Renderer>(true));
 
             // Optionally hide every non-avatar renderer on the character.
             if (ModConfig.HideAllRenderers)
@@ -555,7 +554,7 @@ namespace PeakSkin
                     // The avatar is already parented under the character, so
                     // GetComponentsInChildren also returns our own renderers.
                     if (go != null && r.transform.IsChildOf(go.transform)) continue;   // our avatar is replacing, not hiding
-                    AddR(ourRendsBig, r);
+                    AddR(toHide, r);
                 }
             }
 
@@ -566,11 +565,11 @@ namespace PeakSkin
                 var hb = refs.hideTheBody;
                 if (hb != null)
                 {
-                    if (hb.shadowCaster != null) { AddRs(ourRendsBig, hb.shadowCaster.GetComponentsInChildren<Renderer>(true)); hideShadowAvatarParts++; }
-                    if (hb.shadowCasterHat != null) { AddRs(ourRendsBig, hb.shadowCasterHat.GetComponentsInChildren<Renderer>(true)); hideShadowAvatarParts++; }
+                    if (hb.shadowCaster != null) { AddRs(toHide, hb.shadowCaster.GetComponentsInChildren<Renderer>(true)); hideShadowAvatarParts++; }
+                    if (hb.shadowCasterHat != null) { AddRs(toHide, hb.shadowCasterHat.GetComponentsInChildren<Renderer>(true)); hideShadowAvatarParts++; }
                 }
                 if (custRefs != null && custRefs.hatShadowMeshFilter != null)
-                    AddR(ourRendsBig, custRefs.hatShadowMeshFilter.GetComponent<Renderer>());
+                    AddR(toHide, custRefs.hatShadowMeshFilter.GetComponent<Renderer>());
             }
             catch (Exception e) { Diag("[shadow] hideTheBody: " + e.Message); }
 
@@ -587,14 +586,14 @@ namespace PeakSkin
                     var m = r.sharedMaterial;
                     if (r.shadowCastingMode == ShadowCastingMode.ShadowsOnly
                         || (m != null && m.name.StartsWith("Shadow", StringComparison.OrdinalIgnoreCase)))
-                        AddR(ourRendsBig, r);
+                        AddR(toHide, r);
                 }
             }
             catch (Exception e) { Diag("[shadow] sweep: " + e.Message); }
 
             // Our own renderers cast no shadow themselves; each opaque skinned mesh gets a
             // shadow-only twin that shares its mesh and bones.
-            int hiddenShadowProxies = 0;
+            int shadowTwins = 0;
             try
             {
                 for (int i = 0; i < allOurRenderers.Length; i++)
@@ -632,7 +631,7 @@ namespace PeakSkin
                     ourShadowCaster.updateWhenOffscreen = true;
                     ourShadowCaster.receiveShadows = false;
                     ourShadowCaster.shadowCastingMode = ShadowCastingMode.ShadowsOnly;
-                    hiddenShadowProxies++;
+                    shadowTwins++;
                 }
             }
             catch (Exception e)
@@ -640,8 +639,8 @@ namespace PeakSkin
                 Diag("[shadow] proxy: " + e.Message);
             }
 
-            Plugin.Log("[shadow] fake casters hidden=" + hideShadowAvatarParts + " (hide list " + ourRendsBig.Count + ") | ours " + allOurRenderers.Length
-                + ": cast=Off, shadowsOnly=" + hiddenShadowProxies);
+            Plugin.Log("[shadow] fake casters hidden=" + hideShadowAvatarParts + " (hide list " + toHide.Count + ") | ours " + allOurRenderers.Length
+                + ": cast=Off, shadowsOnly=" + shadowTwins);
             var av = go.AddComponent<VrmAvatar>();
             av.ModelRoot = go.transform;
             av.GameRef = mainR.transform;
@@ -649,7 +648,7 @@ namespace PeakSkin
             av.GameSignal = mainR;
             av.HideWithGame = ModConfig.HideWithGameBody;
             av.OurRenderers = allOurRenderers;
-            av.Hidden = ourRendsBig.ToArray();
+            av.Hidden = toHide.ToArray();
             av.Bindings = bindings.ToArray();
             av.CaptureRest();
             av.Align = align;
@@ -725,7 +724,7 @@ namespace PeakSkin
             Plugin.Log(string.Format(
                 "[attach] {0} local={1} bones={2}/{3} scale={4:F3} (gameH={5:F3} ourH={6:F3}) hidden={7} ourRenderers={8}{9}",
                 c.gameObject.name, IsLocal(c), bindings.Count, BonePairs.Pairs.GetLength(0), finalScale, gameH, ourH,
-                ourRendsBig.Count, ourSmrs.Length, missStr));
+                toHide.Count, ourSmrs.Length, missStr));
 
             // ---- W0 rest diagnostic ----
             float restMax = 0f; string restMaxName = "-";

@@ -436,13 +436,13 @@ namespace PeakSkin
             string align = "align=n/a";
             // Horizontal and vertical gaps are measured from GameHip, or GameRoot when there is no
             // hip.
-            Transform gameRig = GameHip != null ? GameHip : GameRoot;
-            if (haveUnion && gameRig != null)
+            Transform anchor = GameHip != null ? GameHip : GameRoot;
+            if (haveUnion && anchor != null)
             {
-                Vector3 off = union.center - gameRig.position;
+                Vector3 off = union.center - anchor.position;
                 off.y = 0f;
                 align = string.Format("offHoriz={0:F3} offVert={1:F3} (boundsCenter - {2})",
-                    off.magnitude, union.center.y - gameRig.position.y, gameRig.name);
+                    off.magnitude, union.center.y - anchor.position.y, anchor.name);
             }
             Camera cam = FindCamera();
             string camInfo = cam == null ? "no-camera" : string.Format("cam=({0:F2},{1:F2},{2:F2}) distToModel={3:F2}",
@@ -961,8 +961,7 @@ namespace PeakSkin
                 // trying the camera.
                 if (right.sqrMagnitude < 1e-6f) return false;
                 right.Normalize();
-                Vector3 fp = Vector3.Cross(look, right);
-                up = fp.normalized;
+                up = Vector3.Cross(look, right).normalized;
                 return true;
             }
             if (IsLocalPlayer)
@@ -978,10 +977,8 @@ namespace PeakSkin
             }
             if (d != null && Flatten(d.lookDirection_Flat, out look))
             {
-                Vector3 fp = Vector3.Cross(Vector3.up, look);
-                right = fp.normalized;
-                fp = Vector3.Cross(look, right);
-                up = fp.normalized;
+                right = Vector3.Cross(Vector3.up, look).normalized;
+                up = Vector3.Cross(look, right).normalized;
                 return true;
             }
             return false;
@@ -1403,8 +1400,7 @@ namespace PeakSkin
                                 }
                             }
                         }
-                        Quaternion ourRot = Quaternion.FromToRotation(restDir, cand) * ap;
-                        b.Our.rotation = ourRot;
+                        b.Our.rotation = Quaternion.FromToRotation(restDir, cand) * ap;
                     }
                     else if (b.IsHead)
                     {
@@ -1422,17 +1418,17 @@ namespace PeakSkin
                         Transform ourParentHead = b.Our.parent;
                         Quaternion restOurHead = (ourParentHead != null ? ourParentHead.rotation : ModelRoot.rotation) * b.LO;
                         Vector3 restFace = Vector3.Normalize(restOurHead * Vector3.forward);
-                        // TN is the negated change in face elevation, clamped to ±25. With a level
+                        // pitch is the negated change in face elevation, clamped to ±25. With a level
                         // rest face, a 30° upward turn gives -30, clamped to -25.
-                        float TN = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp((drw * restFace).y, -1f, 1f)) * Mathf.Rad2Deg
+                        float pitch = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp((drw * restFace).y, -1f, 1f)) * Mathf.Rad2Deg
                             + Mathf.Asin(Mathf.Clamp(restFace.y, -1f, 1f)) * Mathf.Rad2Deg, -25f, 25f);
-                        Vector3 heraS = restOurHead * Vector3.right;
-                        heraS.y = 0f;
-                        if (heraS.sqrMagnitude > 1e-4f) { heraS.Normalize(); _headPitchAxis = heraS; }
-                        else heraS = _headPitchAxis;   // side axis near vertical: keep the axis it had
+                        Vector3 sideAxis = restOurHead * Vector3.right;
+                        sideAxis.y = 0f;
+                        if (sideAxis.sqrMagnitude > 1e-4f) { sideAxis.Normalize(); _headPitchAxis = sideAxis; }
+                        else sideAxis = _headPitchAxis;   // side axis near vertical: keep the axis it had
                         // The pitch is applied about the flattened side axis on top of the head's
                         // rest rotation, so game yaw and roll are not copied.
-                        Quaternion headRot = Quaternion.AngleAxis(TN, heraS) * restOurHead;
+                        Quaternion headRot = Quaternion.AngleAxis(pitch, sideAxis) * restOurHead;
                         Vector3 headFace = (headRot * _restFaceLocal).normalized;
                         Vector3 upRef = ModelRoot != null ? ModelRoot.up : Vector3.up;
                         Vector3 upWant = upRef - Vector3.Dot(upRef, headFace) * headFace;
@@ -1944,13 +1940,13 @@ namespace PeakSkin
             probe = string.Format("rigD={0:F2} gameHeadD={1:F2} gameSegD={2:F2} gameTorsoD={3:F2} inGameBody={4} inOurMesh={5}",
                 rigD, gameHeadD, gameSegD, gameTorsoD, inGameBody, inOurMesh);
             // Near the head and inside our mesh or the game's body counts regardless of the other tests.
-            bool horizIn = (gameHeadD >= 0f && gameHeadD < 0.6f) && (inOurMesh || inGameBody);
-            bool enter = horizIn
+            bool nearHeadInside = (gameHeadD >= 0f && gameHeadD < 0.6f) && (inOurMesh || inGameBody);
+            bool enter = nearHeadInside
                    || (rigD >= 0f && rigD < 0.9f)
                    || (gameHeadD >= 0f && gameHeadD < 0.55f)
                    || (gameSegD >= 0f && gameSegD < 0.45f)
                    || (gameTorsoD >= 0f && gameTorsoD < 0.7f);
-            bool exit = horizIn
+            bool exit = nearHeadInside
                    || (rigD >= 0f && rigD < 1.1f)
                    || (gameHeadD >= 0f && gameHeadD < 0.8f)
                    || (gameSegD >= 0f && gameSegD < 0.65f)
