@@ -819,9 +819,8 @@ namespace PeakSkin
                 for (int i = 0; i < m.Nodes.Count; i++) m.Nodes[i].Pos = m.Nodes[i].Pos * scale;
             }
 
-            int boneCount = bonesUsed.Count;
             log("[fbx] ok: ver=" + version + " v=" + verts + " tri=" + tri
-                + " mat=" + m.Mats.Count + " tex=" + m.Texes.Count + " bone=" + boneCount
+                + " mat=" + m.Mats.Count + " tex=" + m.Texes.Count + " bone=" + bonesUsed.Count
                 + " cluster=" + clusterCount + " nodes=" + m.Nodes.Count + " prims=" + prims
                 + " scale=" + scale.ToString("F5", CultureInfo.InvariantCulture));
             return m;
@@ -1059,12 +1058,12 @@ namespace PeakSkin
                             double rx = nx * bake[0] + ny * bake[4] + nz * bake[8];
                             double ry = nx * bake[1] + ny * bake[5] + nz * bake[9];
                             double rz = nx * bake[2] + ny * bake[6] + nz * bake[10];
-                            double ln2 = Math.Sqrt(rx * rx + ry * ry + rz * rz);
-                            if (ln2 > 1e-12)
+                            double rlen = Math.Sqrt(rx * rx + ry * ry + rz * rz);
+                            if (rlen > 1e-12)
                             {
-                                rx /= ln2;
-                                ry /= ln2;
-                                rz /= ln2;
+                                rx /= rlen;
+                                ry /= rlen;
+                                rz /= rlen;
                             }
                             norm.Add(new Vector3((float)rx, (float)ry, (float)(-rz)));
                         }
@@ -1323,18 +1322,18 @@ namespace PeakSkin
             }
             texName = Path.GetFileName(!string.IsNullOrEmpty(rel) ? rel : abs);
             if (string.IsNullOrEmpty(texName)) texName = tex.Name;
-            var roots = new List<string>();
-            if (!string.IsNullOrEmpty(abs)) roots.Add(Path.IsPathRooted(abs) ? abs : Path.Combine(baseDir, abs));
+            var candidates = new List<string>();
+            if (!string.IsNullOrEmpty(abs)) candidates.Add(Path.IsPathRooted(abs) ? abs : Path.Combine(baseDir, abs));
             if (!string.IsNullOrEmpty(rel))
             {
-                roots.Add(Path.Combine(baseDir, rel));
-                roots.Add(Path.Combine(baseDir, Path.GetFileName(rel)));
+                candidates.Add(Path.Combine(baseDir, rel));
+                candidates.Add(Path.Combine(baseDir, Path.GetFileName(rel)));
             }
-            if (!string.IsNullOrEmpty(abs)) roots.Add(Path.Combine(baseDir, Path.GetFileName(abs)));
-            for (int i = 0; i < roots.Count; i++)
+            if (!string.IsNullOrEmpty(abs)) candidates.Add(Path.Combine(baseDir, Path.GetFileName(abs)));
+            for (int i = 0; i < candidates.Count; i++)
             {
-                if (!IsUnder(baseDir, roots[i])) continue;
-                byte[] b = ReadFile(roots[i]);
+                if (!IsUnder(baseDir, candidates[i])) continue;
+                byte[] b = ReadFile(candidates[i]);
                 if (b != null) return Accept(b, texName, log);
             }
             try

@@ -353,8 +353,8 @@ namespace PeakSkin
             // Bone indices outside the primitive's joint list map to slot 0.
             if (boneIndex < 0 || boneIndex >= rp.Joints.Length) return 0;
             int modelBone = rp.Joints[boneIndex];
-            int lbl;
-            return jointOf.TryGetValue(modelBone, out lbl) ? lbl : 0;
+            int slot;
+            return jointOf.TryGetValue(modelBone, out slot) ? slot : 0;
         }
 
         /// <summary>

@@ -305,9 +305,9 @@ namespace PeakSkin
         {
             int comma = uri.IndexOf(',');
             if (comma < 0) return null;
-            string midh = comma > 5 ? uri.Substring(5, comma - 5) : "";
+            string header = comma > 5 ? uri.Substring(5, comma - 5) : "";
             string payload = uri.Substring(comma + 1);
-            if (midh.IndexOf("base64", StringComparison.OrdinalIgnoreCase) < 0)
+            if (header.IndexOf("base64", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 return Encoding.UTF8.GetBytes(Unescape(payload) ?? "");
             }

@@ -325,7 +325,7 @@ namespace PeakSkin
             Matrix4x4 ibm = RawModel.Inv(m.WorldMatrix(bone));
             // One joint array and one matrix array are shared by every primitive. Changing them
             // for one primitive changes them for all.
-            int[] j1 = new int[] { bone };  Matrix4x4[] b1 = new Matrix4x4[] { ibm };
+            int[] joints = new int[] { bone };  Matrix4x4[] ibms = new Matrix4x4[] { ibm };
             int n = 0;
             for (int i = 0; i < m.Meshes.Count; i++)
             {
@@ -335,9 +335,9 @@ namespace PeakSkin
                     RPrim p = r.Prims[j];
                     if (p == null || p.Pos == null) continue;
                     BoneWeight[] w = new BoneWeight[p.Pos.Length];
-                    // boneIndex0 = 0 indexes into Joints (j1), not into the node list.
+                    // boneIndex0 = 0 indexes into Joints, not into the node list.
                     for (int k = 0; k < w.Length; k++) { BoneWeight bw = new BoneWeight(); bw.boneIndex0 = 0; bw.weight0 = 1f; w[k] = bw; }
-                    p.Weights = w; p.Joints = j1; p.Ibm = b1;
+                    p.Weights = w; p.Joints = joints; p.Ibm = ibms;
                     n++;
                 }
             }

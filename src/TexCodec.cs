@@ -176,10 +176,10 @@ namespace PeakSkin
                 var tmp = new byte[rowW];
                 for (int y = 0; y < H / 2; y++)
                 {
-                    int a0 = y * rowW, a1 = (H - 1 - y) * rowW;
-                    Buffer.BlockCopy(o, a0, tmp, 0, rowW);
-                    Buffer.BlockCopy(o, a1, o, a0, rowW);
-                    Buffer.BlockCopy(tmp, 0, o, a1, rowW);
+                    int top = y * rowW, bottom = (H - 1 - y) * rowW;
+                    Buffer.BlockCopy(o, top, tmp, 0, rowW);
+                    Buffer.BlockCopy(o, bottom, o, top, rowW);
+                    Buffer.BlockCopy(tmp, 0, o, bottom, rowW);
                 }
             }
             w = W; h = H; rgba = o;
