@@ -118,7 +118,7 @@ namespace PeakSkin
             string id = ModConfig.ShowOtherModels ? NetSync.IdOfActor(actor) : null;
 
             // "none" is not ignorance: it is that player deciding not to wear anything.
-            if (string.Equals(id, "none", StringComparison.OrdinalIgnoreCase)) return false;
+            if (string.Equals(id, NetSync.VanillaMarker, StringComparison.OrdinalIgnoreCase)) return false;
 
             if (!string.IsNullOrEmpty(id))
             {

@@ -197,7 +197,7 @@ namespace PeakSkin
         private const string FpKeepDefault = "lower_arm,hand,thumb,wrist,finger,lower_leg,foot,toe,toes,ankle";
         // 旧版默认值。如果旧配置文件里还是这串，启动时会自动换成新的（上面）。
         private const string FpKeepLegacy = "hand,thumb,foot,toe,ankle,wrist,finger";
-        public static string FirstPersonKeepBones = "lower_arm,hand,thumb,wrist,finger,lower_leg,foot,toe,toes,ankle";
+        public static string FirstPersonKeepBones = FpKeepDefault;
         // 已知的 Tripo 模型（蓝色小肥鱼、lime 绿鱼、紫色变形鱼）有一块身体/鱼尾/裙摆权重刷到了手脚骨上。
         // 只按骨骼名筛会把那一整块都留下来，正好挡在自己眼前。0 = 不限距离。
         public static float FirstPersonRadius = 0.18f;

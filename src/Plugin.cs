@@ -260,7 +260,7 @@ namespace PeakSkin
             }
             Log("[model] 已切回原版装扮（AvatarManager 会在下一帧拆掉模型并恢复原版渲染）。");
             // "none" is the id sent for the original look.
-            try { NetSync.Publish("none"); }
+            try { NetSync.Publish(NetSync.VanillaMarker); }
             catch (Exception ex) { Log("[net] announce vanilla failed: " + ex.Message); }
         }
 
