@@ -33,6 +33,7 @@ namespace PeakSkin
             var jointOf  = new Dictionary<int, int>();
             var joints   = new List<int>();
             bool hasSkin = false;
+            var skinnedMesh = new bool[m.Meshes.Count];
             for (int mi = 0; mi < m.Meshes.Count; mi++)
             {
                 var me = m.Meshes[mi];
@@ -43,6 +44,7 @@ namespace PeakSkin
                     // joint list.
                     if (rp == null || rp.Weights == null || rp.Joints == null || rp.Joints.Length == 0) continue;
                     hasSkin = true;
+                    skinnedMesh[mi] = true;
                     for (int j = 0; j < rp.Joints.Length; j++)
                     {
                         int n = rp.Joints[j];
@@ -211,7 +213,7 @@ namespace PeakSkin
                     sb.Append(",\"mesh\":").Append(nd.Mesh);
                     // A mesh node gets skin 0 when the skin is written and its own primitives are
                     // skinned.
-                    if (hasSkin && joints.Count > 0 && m.Meshes[nd.Mesh].Prims.Exists(p => p != null && p.Weights != null && p.Joints != null && p.Joints.Length > 0))
+                    if (hasSkin && joints.Count > 0 && skinnedMesh[nd.Mesh])
                         sb.Append(",\"skin\":0");
                 }
                 sb.Append("}");
