@@ -1759,10 +1759,9 @@ namespace PeakSkin
                 }
                 if (kept == 0) return null;
 
-                int[] tri = src.triangles;
                 // Each submesh (one per material) is cut on its own.
                 var keepSub = new System.Collections.Generic.List<int>[src.subMeshCount];
-                int keptTri = 0;
+                int keptTri = 0, allTri = 0;
                 for (int s = 0; s < keepSub.Length; s++)
                 {
                     int[] st = src.GetTriangles(s);
@@ -1774,6 +1773,7 @@ namespace PeakSkin
                         if (keep[a] && keep[b] && keep[c]) { keepTri.Add(a); keepTri.Add(b); keepTri.Add(c); }
                     }
                     keptTri += keepTri.Count / 3;
+                    allTri += st.Length / 3;
                 }
                 if (keptTri == 0) return null;
 
@@ -1784,7 +1784,7 @@ namespace PeakSkin
                 for (int s = 0; s < keepSub.Length; s++) fp.SetTriangles(keepSub[s], s);
                 fp.bounds = src.bounds;   // keep culling bounds sane after the cut
                 _fpMesh[i] = fp;
-                Plugin.Log("[fp] " + rname + ": kept " + keptTri + "/" + (tri.Length / 3)
+                Plugin.Log("[fp] " + rname + ": kept " + keptTri + "/" + allTri
                     + " tris, " + kept + "/" + bw.Length + " verts on hand/foot bones"
                     + ", " + dist + " dropped by the " + radius.ToString("F2") + " m radius");
                 return fp;
